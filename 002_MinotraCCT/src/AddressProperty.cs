@@ -142,4 +142,85 @@ namespace Minotra.CCT
 		/// </remarks>
 		public static readonly RoutePointAddressProperty Controlled = new RoutePointAddressProperty("Controlled");
 	}
+
+	/// <summary>
+	/// Address do not disturb property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class DoNotDisturbAddressProperty : AddressProperty
+	{
+		private bool _doNotDisturb;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="DoNotDisturbAddressProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public DoNotDisturbAddressProperty(bool value)
+			: base(DoNotDisturb.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to DoNotDisturb.
+			_doNotDisturb = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public bool NewDoNotDisturb
+		{
+			get
+			{
+				return _doNotDisturb;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			return string.Format("{0} (DoNotDisturb={1})", base.ToString(), _doNotDisturb);
+		}
+	}
+
+	/// <summary>
+	/// Address message waiting property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class MessageWaitingAddressProperty : AddressProperty
+	{
+		private MessageWaiting _messageWaiting;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="MessageWaitingAddressProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public MessageWaitingAddressProperty(MessageWaiting value)
+			: base(MessageWaiting.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to MessageWaiting.
+			_messageWaiting = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public MessageWaiting NewMessageWaiting
+		{
+			get
+			{
+				return _messageWaiting;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _messageWaiting == null ? "<null>" : _messageWaiting.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
 }

@@ -344,4 +344,45 @@ namespace Minotra.CCT
 			return string.Format("{0} (Ready={1}, State={2}, Code={3})", base.ToString(), IsReady, ReadyState, code);
 		}
 	}
+
+	/// <summary>
+	/// Agent offsite status property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class OffsiteStatusAgentProperty : AgentProperty
+	{
+		private OffsiteAgentStatus _offsiteStatus;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="OffsiteStatusAgentProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public OffsiteStatusAgentProperty(OffsiteAgentStatus value)
+			: base(OffsiteStatus.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to OffsiteStatus.
+			_offsiteStatus = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public OffsiteAgentStatus NewOffsiteStatus
+		{
+			get
+			{
+				return _offsiteStatus;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _offsiteStatus == null ? "<null>" : _offsiteStatus.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
 }

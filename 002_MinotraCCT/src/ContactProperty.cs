@@ -154,4 +154,412 @@ namespace Minotra.CCT
 		/// </remarks>
 		public static readonly ContactProperty HasRoutePointConnection = new ContactProperty("HasRoutePointConnection");
 	}
+
+	/// <summary>
+	/// Contact attached data property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class AttachedDataContactProperty : ContactProperty
+	{
+		private AttachedData _attachedData;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="AttachedDataContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public AttachedDataContactProperty(AttachedData value)
+			: base(AttachedData.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to AttachedData.
+			_attachedData = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public AttachedData NewAttachedData
+		{
+			get
+			{
+				return _attachedData;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _attachedData == null ? "<null>" : _attachedData.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact called address property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class CalledAddressContactProperty : ContactProperty
+	{
+		private string _calledAddress;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CalledAddressContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public CalledAddressContactProperty(string value)
+			: base(CalledAddress.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to CalledAddress.
+			_calledAddress = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public string NewCalledAddress
+		{
+			get
+			{
+				return _calledAddress;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _calledAddress == null ? "<null>" : _calledAddress.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact calling address property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class CallingAddressContactProperty : ContactProperty
+	{
+		private string _callingAddress;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CallingAddressContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public CallingAddressContactProperty(string value)
+			: base(CallingAddress.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to CallingAddress.
+			_callingAddress = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public string NewCallingAddress
+		{
+			get
+			{
+				return _callingAddress;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _callingAddress == null ? "<null>" : _callingAddress.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact calling terminal property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class CallingTerminalContactProperty : ContactProperty
+	{
+		private string _callingTerminal;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CallingTerminalContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public CallingTerminalContactProperty(string value)
+			: base(CallingTerminal.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to CallingTerminal.
+			_callingTerminal = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public string NewCallingTerminal
+		{
+			get
+			{
+				return _callingTerminal;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _callingTerminal == null ? "<null>" : _callingTerminal.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact original destination property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class OriginalDestinationContactProperty : ContactProperty
+	{
+		private string _originalDestination;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="OriginalDestinationContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public OriginalDestinationContactProperty(string value)
+			: base(OriginalDestination.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to OriginalDestination.
+			_originalDestination = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public string NewOriginalDestination
+		{
+			get
+			{
+				return _originalDestination;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _originalDestination == null ? "<null>" : _originalDestination.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact intrinsics property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class IntrinsicsContactProperty : ContactProperty
+	{
+		private IIntrinsics _intrinsics;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="IntrinsicsContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public IntrinsicsContactProperty(IIntrinsics value)
+			: base(Intrinsics.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to Intrinsics.
+			_intrinsics = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public IIntrinsics NewIntrinsics
+		{
+			get
+			{
+				return _intrinsics;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _intrinsics == null ? "<null>" : _intrinsics.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact user-user information property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class UserUserInfoContactProperty : ContactProperty
+	{
+		private UserUserInfo _userUserInfo;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="UserUserInfoContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public UserUserInfoContactProperty(UserUserInfo value)
+			: base(UserUserInfo.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to UserUserInfo.
+			_userUserInfo = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public UserUserInfo NewUserUserInfo
+		{
+			get
+			{
+				return _userUserInfo;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _userUserInfo == null ? "<null>" : _userUserInfo.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact main contact ID property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class MainContactIDContactProperty : ContactProperty
+	{
+		private string _mainContactID;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="MainContactIDContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public MainContactIDContactProperty(string value)
+			: base(MainContactID.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to MainContactID.
+			_mainContactID = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public string NewMainContactID
+		{
+			get
+			{
+				return _mainContactID;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			string valueString = _mainContactID == null ? "<null>" : _mainContactID.ToString();
+			return base.ToString() + " (" + valueString + ")";
+		}
+	}
+
+	/// <summary>
+	/// Contact monitored property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class IsMonitoredContactProperty : ContactProperty
+	{
+		private bool _isMonitored;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="IsMonitoredContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public IsMonitoredContactProperty(bool value)
+			: base(IsMonitored.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to IsMonitored.
+			_isMonitored = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public bool NewIsMonitored
+		{
+			get
+			{
+				return _isMonitored;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			return string.Format("{0} (IsMonitored={1})", base.ToString(), _isMonitored);
+		}
+	}
+
+	/// <summary>
+	/// Contact route point connection property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class HasRoutePointConnectionContactProperty : ContactProperty
+	{
+		private bool _hasRoutePointConnection;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="HasRoutePointConnectionContactProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public HasRoutePointConnectionContactProperty(bool value)
+			: base(HasRoutePointConnection.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to HasRoutePointConnection.
+			_hasRoutePointConnection = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public bool NewHasRoutePointConnection
+		{
+			get
+			{
+				return _hasRoutePointConnection;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			return string.Format("{0} (HasRoutePointConnection={1})", base.ToString(), _hasRoutePointConnection);
+		}
+	}
 }

@@ -550,6 +550,40 @@ namespace Minotra.CCT
         {
         }
     }
+
+    /// <summary>
+    /// This exception is raised when the server could not find the device or resource an operation named.
+    /// </summary>
+    [Serializable]
+    public class ResourceNotFoundException : OperationFailureException
+    {
+        public ResourceNotFoundException()
+        {
+        }
+
+        public ResourceNotFoundException(string message)
+            : base(message)
+        {
+        }
+
+        public ResourceNotFoundException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+        protected ResourceNotFoundException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+
+        /// <summary>
+        /// ErrorInfo is left null by this overload.
+        /// </summary>
+        public ResourceNotFoundException(object cctObject, string cctOperation, string message)
+            : base(cctObject, cctOperation, Error.DeviceNotFound, message)
+        {
+        }
+    }
     
     /// <summary>
     /// This exception is raised when the agent session could not login to the server with the supplied agent-id and password.

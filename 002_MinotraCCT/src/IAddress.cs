@@ -83,4 +83,18 @@ namespace Minotra.CCT
         bool CanObserve { get; }
         bool CanWhisper { get; }
     }
+
+    /// <summary>
+    /// An address that belongs to an agent.
+    /// </summary>
+    public interface IAgentAddress : IAddress
+    {
+    }
+
+    /// <summary>
+    /// An address that gives treatments (music, announcements, IVR) to contacts.
+    /// </summary>
+    public interface ITreatmentAddress : IAddress
+    {
+    }
 }

@@ -68,4 +68,18 @@ namespace Minotra.CCT
         bool CanReject { get; }
         bool CanAlert { get; }
     }
+
+    /// <summary>
+    /// A connection on an agent's address.
+    /// </summary>
+    public interface IAgentConnection : IConnection
+    {
+    }
+
+    /// <summary>
+    /// The operations currently available on an <see cref="IAgentConnection"/>.
+    /// </summary>
+    public interface IAgentConnectionCapabilities : IConnectionCapabilities
+    {
+    }
 }

@@ -1,6 +1,20 @@
 namespace Minotra.CCT
 {
     /// <summary>
+    /// Base of every capability set: the operations currently available on one resource.
+    /// </summary>
+    public interface ICapabilities
+    {
+    }
+
+    /// <summary>
+    /// The operations currently available on an <see cref="IUser"/>.
+    /// </summary>
+    public interface IUserCapabilities : ICapabilities
+    {
+    }
+
+    /// <summary>
     /// Capability flags for one terminal connection, read before issuing a call-control request.
     /// Each flag reports whether that single operation may be attempted now, so the set can change
     /// as the connection moves between states. A caller should read the flag immediately before

@@ -229,4 +229,44 @@ namespace Minotra.CCT
 			return string.Format("{0} (Ready={1}, ReasonCode={2})", base.ToString(), IsReady, code);
 		}
 	}
+
+	/// <summary>
+	/// Terminal do not disturb property carrying its new value.
+	/// </summary>
+	[Serializable]
+	public class DoNotDisturbTerminalProperty : TerminalProperty
+	{
+		private bool _doNotDisturb;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="DoNotDisturbTerminalProperty"/> class.
+		/// </summary>
+		/// <param name="value">The new value</param>
+		public DoNotDisturbTerminalProperty(bool value)
+			: base(DoNotDisturb.ToString())
+		{
+			// Ignored by Equals, so instances compare equal to DoNotDisturb.
+			_doNotDisturb = value;
+		}
+
+		/// <summary>
+		/// Returns the new value.
+		/// </summary>
+		public bool NewDoNotDisturb
+		{
+			get
+			{
+				return _doNotDisturb;
+			}
+		}
+
+		/// <summary>
+		/// Return a string representation of this property.
+		/// </summary>
+		/// <returns>String representing property value.</returns>
+		public override string ToString()
+		{
+			return string.Format("{0} (DoNotDisturb={1})", base.ToString(), _doNotDisturb);
+		}
+	}
 }

@@ -111,7 +111,7 @@ namespace Minotra.CCT
 			// The cached name is used rather than the terminal object. Perms are always printed,
 			// while the reason and caps are optional.
 			string s = string.Format("Terminal {0}: {1}-->{2}", _name, _prevState, _newState);
-			if (_reason != Reason.NotSpecified)
+			if (_reason != Reason.Default)
 				s = s + " (" + _reason.ToString() + ")";
 			s = s + ", Perms=" + _newPerms.ToString();
 			if (_capabilities != null)

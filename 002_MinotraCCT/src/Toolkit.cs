@@ -112,6 +112,10 @@ namespace Minotra.CCT
             g_eventThread.IsBackground = true;
             g_eventThread.Start();
 
+            // A TraceSource reads its configured switch and listeners only when first touched;
+            // touching the listeners here puts a configured CCTTraceListener in use from the start.
+            TraceListenerCollection configuredListeners = _TraceSource.Listeners;
+
             // A missing or malformed config section is ignored. g_useReliableSession then keeps
             // its default of false.
             try
@@ -1245,7 +1249,7 @@ namespace Minotra.CCT
             }
             else
             {
-                CategorizedLog(objname, TraceEventType.Critical, CCTTraceCategory.Exception, "Cause=\"{0}\", Exception=\"{1}\"", cause, ex);
+                CategorizedLog(objname, TraceEventType.Critical, CCTTraceCategory.Except, "Cause=\"{0}\", Exception=\"{1}\"", cause, ex);
             }
         }
 

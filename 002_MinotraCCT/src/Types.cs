@@ -213,7 +213,7 @@ namespace Minotra.CCT
             string str = String.Format("Address {0}: {1}-->{2}", _name, _prevState, _newState);
             // The reason is shown only when it carries information; Unknown is omitted from the
             // text.
-            if (_reason != Reason.Unknown)
+            if (_reason != Reason.Default)
             {
                 str += " (" + _reason.ToString() + ")";
             }
@@ -457,7 +457,7 @@ namespace Minotra.CCT
                 str = String.Format("Connection {0}: {1}-->{2}", _connection, _prevState, _newState);
             }
 
-            if (_reason != Reason.Unknown)
+            if (_reason != Reason.Default)
             {
                 str = String.Format("{0}, Reason: {1}", str, _reason);
             }
@@ -1052,11 +1052,12 @@ namespace Minotra.CCT
         /// Initializes a new instance of the CCTTraceListener class with the specified name.
         /// </summary>
         public CCTTraceListener(string fileName, string name)
-            : base(fileName, name)
         {
             if (String.IsNullOrEmpty(fileName))
                 throw new ArgumentNullException("fileName", "A file name must be supplied.");
 
+            // The file is opened by CreateWriter as a CircularFileStream, as in the other constructor.
+            Name = name;
             m_circLogPath = fileName;
             Interlocked.Increment(ref s_numInstances);
         }

@@ -99,7 +99,7 @@ namespace Minotra.CCT
                             _type, _id, _prevState, _newState);
             // The reason is appended only when it carries information, e.g. "Agent 1001:
             // NotReady-->Ready (X)".
-            if (_reason != Reason.None)
+            if (_reason != Reason.Default)
             {
                 result += " (" + _reason + ")";
             }

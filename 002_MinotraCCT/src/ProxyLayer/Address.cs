@@ -109,10 +109,10 @@ namespace Minotra.CCT.ProxyLayer
 			{
 				// Going up to Audit from a lower permission with no state change is reported as a
 				// capabilities change rather than a state change.
-				if (permissionsChanged && (newPerms == CCTResourcePermissions.Audit) && (oldPerms < CCTResourcePermissions.Audit))
+				if (permissionsChanged && (newPerms == CCTResourcePermissions.Monitor) && (oldPerms < CCTResourcePermissions.Monitor))
 					return new AddressPropertyEventArgs(this, AddressProperty.Capabilities, caps);
 
-				return new AddressStateEventArgs(this, newState2.CurrState, newState2.PrevState, newState2.StateReason, caps, newPerms);
+				return new AddressStateEventArgs(this, newState2.CurrState, newState2.PrevState, newState2.StateReason, caps, (AccessPermissions)newPerms);
 			}
 			else
 				return null;

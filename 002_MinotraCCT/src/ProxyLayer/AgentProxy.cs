@@ -1,4 +1,3 @@
-using Minotra.CCT.ProxyInterfaces;
 using Minotra.CCT.WCF;
 using System;
 using System.Collections.Generic;
@@ -474,7 +473,7 @@ namespace Minotra.CCT.ProxyLayer
                     if (code.IsAfterCallWorkCode)
                     {
                         newState = pendingState ? AgentReadyState.ACWPending :
-                            AgentReadyState.WorkingAfterCallWork;
+                            AgentReadyState.ACW;
                     }
                     else
                     {
@@ -533,7 +532,7 @@ namespace Minotra.CCT.ProxyLayer
                 {
                     // For example, Ready false with an unparsable DetailedState gives NotReady,
                     // whatever the reason code.
-                    readyState = status.Ready ? AgentReadyState.Available : AgentReadyState.NotReady;
+                    readyState = status.Ready ? AgentReadyState.Ready : AgentReadyState.NotReady;
                 }
 
                 return readyState;
@@ -688,7 +687,7 @@ namespace Minotra.CCT.ProxyLayer
                 {
                     // Read and WriteOne are granted on the returned proxy before it is handed out,
                     // and only when it is non-null.
-                    proxy.AddPermissions(CCTResourcePermissions.Read | CCTResourcePermissions.WriteOne);
+                    proxy.AddPermissions(CCTResourcePermissions.Examine | CCTResourcePermissions.Identify);
                 }
 
                 // A UserProxy that is not an ISupervisor yields null.

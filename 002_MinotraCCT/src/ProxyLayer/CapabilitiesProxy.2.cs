@@ -1,4 +1,3 @@
-using Minotra.CCT.ProxyInterfaces;
 using Minotra.CCT.WCF;
 
 namespace Minotra.CCT.ProxyLayer

@@ -188,14 +188,14 @@ namespace Minotra.CCT.ProxyLayer
 			//If enabled, fetch the system "not ready" reason codes
 			if(session.ContactCenterCodesEnabled == ContactCenterCodesEnabledLevel.All)
 			{
-				GetCodesFromLocalCache(CCTCodeType.SystemNotReadyReason, codeList);
+				GetCodesFromLocalCache(CCTCodeType.NotReadyReasonSystem, codeList);
 			}
 
 			//No permissions check required to fetch the normal "not ready" reason codes
-			GetCodesFromLocalCache(CCTCodeType.UserNotReadyReason, codeList);
+			GetCodesFromLocalCache(CCTCodeType.NotReadyReasonCustom, codeList);
 
 			//No permissions check required to fetch the "not ready" and "after call work" combined activity codes
-			GetCodesFromLocalCache(CCTCodeType.UserNotReadyActivityCode, codeList);
+			GetCodesFromLocalCache(CCTCodeType.ALLCustom, codeList);
 
 			return codeList;
 		}
@@ -210,12 +210,12 @@ namespace Minotra.CCT.ProxyLayer
 			{
 				//Get the before contract agent state change system after call work reason codes
 				//from the local cache
-				GetCodesFromLocalCache(CCTCodeType.SystemAfterCallWork, codeList);
+				GetCodesFromLocalCache(CCTCodeType.AfterCallWorkSystem, codeList);
 			}
 
 			//Get the after contract agent state change after call work reason codes
 			//from the local cache
-			GetCodesFromLocalCache(CCTCodeType.UserAfterCallWork, codeList);
+			GetCodesFromLocalCache(CCTCodeType.AfterCallWorkCustom, codeList);
 
 			return codeList;
 		}
@@ -268,12 +268,12 @@ namespace Minotra.CCT.ProxyLayer
 
 			//No permissions check required to fetch the "not ready" and "after call work" combined activity codes
 			//Get the system agent state change activity codes from the local cache
-			GetCodesFromLocalCache(CCTCodeType.UserNotReadyActivityCode, codeList);
+			GetCodesFromLocalCache(CCTCodeType.ALLCustom, codeList);
 
 			if (session.ContactCenterCodesEnabled == ContactCenterCodesEnabledLevel.All)
 			{
 				//Get the after contract agent state change activity codes from the local cache
-				GetCodesFromLocalCache(CCTCodeType.UserAfterCallWorkActivityCode, codeList);
+				GetCodesFromLocalCache(CCTCodeType.ActivitySystem, codeList);
 			}
 
 			return codeList;
@@ -491,21 +491,21 @@ namespace Minotra.CCT.ProxyLayer
 			if (successful)
 			{
                 List<int> types = new List<int>();
-                types.Add((int)CCTCodeType.UserNotReadyReason);
+                types.Add((int)CCTCodeType.NotReadyReasonCustom);
 				successful = PopulateCodeTypes(types);
 			}
 
 			if (successful)
 			{
                 List<int> types = new List<int>();
-                types.Add((int)CCTCodeType.UserAfterCallWork);
+                types.Add((int)CCTCodeType.AfterCallWorkCustom);
 				successful = PopulateCodeTypes(types);
 			}
 
 			if (successful)
 			{
                 List<int> types = new List<int>();
-                types.Add((int)CCTCodeType.UserNotReadyActivityCode);
+                types.Add((int)CCTCodeType.ALLCustom);
                 successful = PopulateCodeTypes(types);
 			}
 

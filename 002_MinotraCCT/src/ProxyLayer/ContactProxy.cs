@@ -911,14 +911,14 @@ namespace Minotra.CCT.ProxyLayer
             AddressProxy ap = Session.CheckAddressArgument(address, "address");
             // The Through permission level is passed with the remote call. The same holds for
             // Observe and Whisper.
-            return CallRemoteMethod("BargeIn", AccessPermissions.Through, tp, ap) as IConnection;
+            return CallRemoteMethod("BargeIn", AccessPermissions.Monitor, tp, ap) as IConnection;
         }
 
         public IConnection Observe(ITerminal terminal, IAddress address)
         {
             TerminalProxy tp = Session.CheckTerminalArgument(terminal, "terminal");
             AddressProxy ap = Session.CheckAddressArgument(address, "address");
-            return CallRemoteMethod("Observe", AccessPermissions.Through, tp, ap) as IConnection;
+            return CallRemoteMethod("Observe", AccessPermissions.Monitor, tp, ap) as IConnection;
         }
 
         public IConnection Observe(ITerminal spvTerminal, IAddress spvAddress, IConnection agtConnection)
@@ -926,7 +926,7 @@ namespace Minotra.CCT.ProxyLayer
             TerminalProxy tp = Session.CheckTerminalArgument(spvTerminal, "spvTerminal");
             AddressProxy ap = Session.CheckAddressArgument(spvAddress, "spvAddress");
             ConnectionProxy cp = Session.CheckConnectionArgument(agtConnection, "agtConnection");
-            return CallRemoteMethod("Observe", AccessPermissions.Through, tp, ap, cp) as IConnection;
+            return CallRemoteMethod("Observe", AccessPermissions.Monitor, tp, ap, cp) as IConnection;
         }
 
         public IConnection Whisper(ITerminal spvTerminal, IAddress spvAddress, ITerminal agtTerminal, IAddress agtAddress)
@@ -936,7 +936,7 @@ namespace Minotra.CCT.ProxyLayer
             TerminalProxy tp2 = Session.CheckTerminalArgument(agtTerminal, "agtTerminal");
             AddressProxy ap2 = Session.CheckAddressArgument(agtAddress, "agtAddress");
 
-            return CallRemoteMethod("Whisper", AccessPermissions.Through, tp1, ap1, tp2, ap2) as IConnection;
+            return CallRemoteMethod("Whisper", AccessPermissions.Monitor, tp1, ap1, tp2, ap2) as IConnection;
         }
 
         public IConnection Whisper(ITerminal spvTerminal, IAddress spvAddress, IConnection agtConnection)
@@ -944,7 +944,7 @@ namespace Minotra.CCT.ProxyLayer
             TerminalProxy tp = Session.CheckTerminalArgument(spvTerminal, "spvTerminal");
             AddressProxy ap = Session.CheckAddressArgument(spvAddress, "spvAddress");
             ConnectionProxy cp = Session.CheckConnectionArgument(agtConnection, "agtConnection");
-            return CallRemoteMethod("Whisper", AccessPermissions.Through, tp, ap, cp) as IConnection;
+            return CallRemoteMethod("Whisper", AccessPermissions.Monitor, tp, ap, cp) as IConnection;
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Minotra.CCT.ProxyLayer
 
             // Only the full permission set makes the resource owned by the session; any narrower
             // set unlinks it, so a downgrade is followed at once.
-            if (newPerms == CCTResourcePermissions.AllPermitted)
+            if (newPerms == CCTResourcePermissions.All)
             {
                 Session.LinkOwnedResource(this);
             }
@@ -111,7 +111,7 @@ namespace Minotra.CCT.ProxyLayer
 
         public virtual AccessPermissions Permissions
         {
-            get { return Description.Permissions; }
+            get { return (AccessPermissions)Description.Permissions; }
         }
 
         internal bool IsControllable

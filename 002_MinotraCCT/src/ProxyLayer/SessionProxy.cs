@@ -1424,9 +1424,9 @@ namespace Minotra.CCT.ProxyLayer
 			AddressProxy address = this.GetAddress(addrRes.ID) as AddressProxy;
 			if (address == null)
 			{
-				// The address is created locally only when the description grants no Read
+				// The address is created locally only when the description grants no Examine
 				// permission. A readable address that is missing locally is treated as an error.
-				if ((addrRes.Permissions & AccessPermissions.Read) == AccessPermissions.None)
+				if ((addrRes.Permissions & CCTResourcePermissions.Examine) == CCTResourcePermissions.None)
 				{
 					address = this.CreateAddress(addrRes);
 				}

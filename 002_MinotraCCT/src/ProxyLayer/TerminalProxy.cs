@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 
 using Minotra.CCT;
-using Minotra.CCT.Util;
 using Minotra.CCT.WCF;
 
 namespace Minotra.CCT.ProxyLayer
@@ -73,7 +72,7 @@ namespace Minotra.CCT.ProxyLayer
 
 			if (Session.ResourcesAcquired)
 			{
-				return new TerminalStateEventArgs(this, newFullState.CurrState, newFullState.PrevState, newFullState.StateReason, newTermCaps, newPerms);
+				return new TerminalStateEventArgs(this, newFullState.CurrState, newFullState.PrevState, newFullState.StateReason, newTermCaps, (AccessPermissions)newPerms);
 			}
 			else
 			{

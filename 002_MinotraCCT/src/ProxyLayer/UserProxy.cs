@@ -51,7 +51,7 @@ namespace Minotra.CCT.ProxyLayer
       if (newFullState.CurrState == ResourceState.InService && newCaps != null)
         caps = ConvertCapabilities(newCaps) as IUserCapabilities;
 
-      return new UserStateEventArgs(this, newFullState.CurrState, newFullState.PrevState, newFullState.StateReason, caps, newPerms);
+      return new UserStateEventArgs(this, newFullState.CurrState, newFullState.PrevState, newFullState.StateReason, caps, (AccessPermissions)newPerms);
     }
 
     protected override void ClearPropertyCache()
