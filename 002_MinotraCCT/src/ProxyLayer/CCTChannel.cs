@@ -922,6 +922,16 @@ namespace Minotra.CCT.ProxyLayer
                 // This object is the callback instance, so all duplex callbacks such as OnEvent
                 // and SessionSetupComplete arrive on it. ConcurrencyMode.Multiple lets them run in
                 // parallel.
+                // Mono hands no operation's KnownTypes to its serializer, so every object-typed
+                // value and every _State event would fail to deserialize: give each operation a
+                // serializer behavior that passes them. Mono also leaves the factory's Credentials
+                // null for a hand-built endpoint unless the endpoint carries ClientCredentials.
+                foreach (OperationDescription operation in endpoint.Contract.Operations)
+                {
+                    operation.Behaviors.Remove<DataContractSerializerOperationBehavior>();
+                    operation.Behaviors.Add(new KnownTypesSerializerBehavior(operation));
+                }
+                endpoint.Behaviors.Add(new ClientCredentials());
                 _factory = new DuplexChannelFactory<WCF.ICCTSession>(this, endpoint);
                 Trace("CCT service channel factory created: State={0}", _factory.State);
 
@@ -1322,6 +1332,8 @@ namespace Minotra.CCT.ProxyLayer
             // A local copy is taken because the Disconnecting transition below sets _remoteSession
             // to null.
             WCF.ICCTSession remoteSession = _remoteSession;
+            // Read before the Disconnecting transition, which clears _serverVersion.
+            bool loggedIn = this.LoggedIn;
 
             SetState(ChannelState.Disconnecting, reason);
 
@@ -1333,8 +1345,7 @@ namespace Minotra.CCT.ProxyLayer
                     try
                     {
                         // Logout is only attempted on an opened channel after a successful login.
-                        // LoggedIn is read after Disconnecting has cleared _serverVersion.
-                        if (this.LoggedIn == true && channel.State == CommunicationState.Opened)
+                        if (loggedIn == true && channel.State == CommunicationState.Opened)
                         {
                             ServerCallTrace(this, "Logout()");
                             remoteSession.Logout();
@@ -1736,6 +1747,29 @@ namespace Minotra.CCT.ProxyLayer
         private static void ServerCallTrace(ProxyObject resource, string format, params object[] args)
         {
             Toolkit.ServerCallTrace(resource, format, args);
+        }
+
+        /// <summary>
+        /// Hands the operation's own KnownTypes (filled from the contract's ServiceKnownType
+        /// attributes) to its serializer, which Mono does not do for synchronous operations.
+        /// </summary>
+        private sealed class KnownTypesSerializerBehavior : DataContractSerializerOperationBehavior
+        {
+            private readonly OperationDescription _operation;
+
+            public KnownTypesSerializerBehavior(OperationDescription operation)
+                : base(operation)
+            {
+                _operation = operation;
+            }
+
+            public override System.Runtime.Serialization.XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
+            {
+                List<Type> allKnownTypes = new List<Type>(_operation.KnownTypes);
+                if (knownTypes != null)
+                    allKnownTypes.AddRange(knownTypes);
+                return new System.Runtime.Serialization.DataContractSerializer(type, name, ns, allKnownTypes);
+            }
         }
     }
 }

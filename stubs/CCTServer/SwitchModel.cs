@@ -1,0 +1,368 @@
+// Part of the CCT server stand-in (see CCTServer.cs): the switch's resources, read from
+// switch.xml, and the sessions logged in to it. Every answer is computed from this state.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
+using Minotra.CCT.WCF;
+
+namespace Minotra.CCT.Stubs
+{
+    /// <summary>One resource of the switch: an address, a terminal, a user, a contact, a connection or a terminal connection.</summary>
+    public class Device
+    {
+        public Device(string type, string specialization, string name)
+            : this(NameGuid(type + ":" + name), type, specialization, name)
+        {
+        }
+
+        public Device(Guid id, string type, string specialization, string name)
+        {
+            Description = new CCTResourceDescription(id, name, type, specialization ?? "", CCTResourcePermissions.All);
+            State = new CCTResourceState("InService", "", "Default");
+            Capabilities = new List<string>();
+            Terminals = new List<Device>();
+            ContactTypes = new List<string>();
+        }
+
+        public CCTResourceDescription Description { get; private set; }
+        public Guid ID { get { return Description.ID; } }
+        public string Name { get { return Description.Name; } }
+        public string Type { get { return Description.Type; } }
+        public string Specialization { get { return Description.Specialization; } }
+        public bool IsAgent { get { return Specialization == "Agent"; } }
+        public CCTResourceState State { get; set; }
+        public List<string> Capabilities { get; private set; }
+
+        // Addresses and terminals
+        public Device Address { get; set; }
+        public List<Device> Terminals { get; private set; }
+        public List<string> ContactTypes { get; private set; }
+
+        // Users
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string LoginID { get; set; }
+        public string SupervisorName { get; set; }
+
+        public CCTResourceCapabilities CapabilitiesContract
+        {
+            get
+            {
+                CCTResourceCapabilities caps = new CCTResourceCapabilities();
+                caps.AddRange(Capabilities);
+                return caps;
+            }
+        }
+
+        /// <summary>A stable ID, so that a restarted stand-in hands out the same IDs.</summary>
+        public static Guid NameGuid(string text)
+        {
+            using (MD5 md5 = MD5.Create())
+                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        }
+
+        public override string ToString()
+        {
+            return Type + "(" + Name + ")";
+        }
+    }
+
+    /// <summary>The switch: its devices, codes and the sessions that see them.</summary>
+    public class SwitchModel
+    {
+        private static readonly string[] AddressCapabilities = { "Originate", "DoNotDisturb", "Forward", "GetMessageWaiting", "SetMessageWaiting" };
+        private static readonly string[] RoutePointCapabilities = { "Control", "GetControlStatus", "Release" };
+        private static readonly string[] TerminalCapabilities = { "Originate", "DoNotDisturb", "Forward" };
+        private static readonly string[] AgentTerminalCapabilities = { "Login", "Logout", "SetReadyStatus", "GetReadyStatus", "SetNotReadyReason", "GetNotReadyReason" };
+        private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "GetSupervisor" };
+
+        private readonly object _lock = new object();
+        private readonly List<Device> _devices = new List<Device>();
+        private readonly Dictionary<Guid, Device> _byId = new Dictionary<Guid, Device>();
+        private readonly List<CCTCode> _codes = new List<CCTCode>();
+        private readonly List<string> _applications = new List<string>();
+        private readonly List<Session> _sessions = new List<Session>();
+        private readonly Dictionary<string, DateTime> _lastLogins = new Dictionary<string, DateTime>();
+        private long _sessionNumbers;
+
+        public object SyncRoot { get { return _lock; } }
+
+        public static SwitchModel Load(string path)
+        {
+            XElement root = XDocument.Load(path).Root;
+            SwitchModel model = new SwitchModel();
+            foreach (XElement e in root.Elements("address"))
+            {
+                Device address = new Device("Address", (string)e.Attribute("type"), (string)e.Attribute("name"));
+                address.Capabilities.AddRange(AddressCapabilities);
+                if (address.Specialization == "RoutePoint")
+                    address.Capabilities.AddRange(RoutePointCapabilities);
+                model.Add(address);
+            }
+            foreach (XElement e in root.Elements("terminal"))
+            {
+                Device terminal = new Device("Terminal", (string)e.Attribute("type"), (string)e.Attribute("name"));
+                terminal.Address = model.Find("Address", (string)e.Attribute("address"));
+                terminal.Address.Terminals.Add(terminal);
+                terminal.ContactTypes.AddRange(Words((string)e.Attribute("contactTypes")));
+                terminal.Capabilities.AddRange(TerminalCapabilities);
+                if (terminal.IsAgent)
+                    terminal.Capabilities.AddRange(AgentTerminalCapabilities);
+                model.Add(terminal);
+            }
+            foreach (XElement e in root.Elements("user"))
+            {
+                Device user = new Device("User", (string)e.Attribute("type"), (string)e.Attribute("name"));
+                user.FirstName = (string)e.Attribute("firstName") ?? "";
+                user.LastName = (string)e.Attribute("lastName") ?? "";
+                user.LoginID = (string)e.Attribute("loginId");
+                user.SupervisorName = (string)e.Attribute("supervisor");
+                foreach (string name in Words((string)e.Attribute("terminals")))
+                    user.Terminals.Add(model.Find("Terminal", name));
+                user.ContactTypes.AddRange(user.Terminals.SelectMany(t => t.ContactTypes).Distinct());
+                if (user.Specialization != "Supervisor")
+                    user.Capabilities.AddRange(AgentCapabilities);
+                model.Add(user);
+            }
+            foreach (XElement e in root.Elements("code"))
+                model._codes.Add(new CCTCode((int)e.Attribute("type"), (string)e.Attribute("number"), (string)e.Attribute("name")));
+            foreach (XElement e in root.Elements("application"))
+                model._applications.Add((string)e.Attribute("name"));
+            return model;
+        }
+
+        private static IEnumerable<string> Words(string text)
+        {
+            return (text ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        private void Add(Device device)
+        {
+            _devices.Add(device);
+            _byId[device.ID] = device;
+        }
+
+        internal void Remove(Device device)
+        {
+            _devices.Remove(device);
+            _byId.Remove(device.ID);
+        }
+
+        public Device Find(string type, string name)
+        {
+            lock (_lock)
+            {
+                Device device = _devices.FirstOrDefault(d => d.Type == type && d.Name == name);
+                if (device == null)
+                    throw new ArgumentException(string.Format("The switch has no {0} named {1}.", type, name));
+                return device;
+            }
+        }
+
+        internal Device Get(Guid id)
+        {
+            Device device;
+            _byId.TryGetValue(id, out device);
+            return device;
+        }
+
+        internal IEnumerable<Device> Devices(string type)
+        {
+            return _devices.Where(d => d.Type == type);
+        }
+
+        /// <summary>The applications the server lets in; empty lets every application in.</summary>
+        internal bool IsApplicationEnabled(string name)
+        {
+            return _applications.Count == 0 || _applications.Contains(name);
+        }
+
+        //---------------------------------------------------------------
+        // Sessions
+        //---------------------------------------------------------------
+        internal void AddSession(Session session)
+        {
+            lock (_lock)
+            {
+                session.Number = ++_sessionNumbers;
+                DateTime previous;
+                string account = session.ApplicationName ?? "";
+                session.LastLoginTime = _lastLogins.TryGetValue(account, out previous) ? previous : DateTime.UtcNow;
+                _lastLogins[account] = DateTime.UtcNow;
+                _sessions.Add(session);
+            }
+        }
+
+        internal void RemoveSession(Session session)
+        {
+            lock (_lock)
+                _sessions.Remove(session);
+        }
+
+        internal Session FindSession(Guid id)
+        {
+            lock (_lock)
+                return _sessions.FirstOrDefault(s => s.ID == id);
+        }
+
+        internal List<Session> Sessions
+        {
+            get { lock (_lock) return new List<Session>(_sessions); }
+        }
+
+        internal void EndAllSessions(CCTServer server)
+        {
+            foreach (Session session in Sessions.Where(s => s.Server == server))
+                session.End();
+        }
+
+        internal void SendServerState(CCTServer server)
+        {
+            foreach (Session session in Sessions.Where(s => s.Server == server))
+                session.SendSessionState();
+        }
+
+        /// <summary>Every resource a session sees at login.</summary>
+        internal List<CCTResourceDescription> SessionResources()
+        {
+            lock (_lock)
+                return _devices.Where(d => d.Type == "Address" || d.Type == "Terminal" || d.Type == "User")
+                    .Select(d => d.Description).ToList();
+        }
+
+        //---------------------------------------------------------------
+        // Contact-center codes
+        //---------------------------------------------------------------
+        internal List<CCTCode> CodesByType(List<int> types)
+        {
+            lock (_lock)
+                return _codes.Where(c => types == null || types.Contains(c.Type)).ToList();
+        }
+
+        internal List<CCTCode> CodesByNumber(List<string> numbers)
+        {
+            lock (_lock)
+                return _codes.Where(c => numbers == null || numbers.Contains(c.Number)).ToList();
+        }
+
+        internal CCTCode FindCode(string number)
+        {
+            lock (_lock)
+                return _codes.FirstOrDefault(c => c.Number == number);
+        }
+
+        /// <summary>Adds codes to the switch and tells every session that has codes enabled.</summary>
+        public void AddCodes(List<CCTCode> codes)
+        {
+            lock (_lock)
+                _codes.AddRange(codes);
+            foreach (Session session in Sessions)
+                session.SendCodes(codes, true);
+        }
+
+        /// <summary>Removes codes (by number) from the switch and tells every session that has codes enabled.</summary>
+        public void RemoveCodes(List<string> numbers)
+        {
+            List<CCTCode> removed;
+            lock (_lock)
+            {
+                removed = _codes.Where(c => numbers.Contains(c.Number)).ToList();
+                _codes.RemoveAll(removed.Contains);
+            }
+            foreach (Session session in Sessions)
+                session.SendCodes(removed, false);
+        }
+
+        //---------------------------------------------------------------
+        // Events
+        //---------------------------------------------------------------
+        /// <summary>Sends an event to every session (each session numbers it in its own sequence).</summary>
+        internal void Broadcast(Guid sender, Func<CCTEvent> createEvent)
+        {
+            foreach (Session session in Sessions)
+                session.SendEvent(sender, createEvent());
+        }
+
+        internal void SendState(Device device, Device sender, params Device[] related)
+        {
+            Broadcast(sender.ID, () =>
+            {
+                CCTEvent evt = new CCTEvent(device.Description, device.CapabilitiesContract, device.State);
+                foreach (Device r in related)
+                    evt.AddRelatedResource(r.Description);
+                return evt;
+            });
+        }
+
+        internal void SendProperty(Device device, Device sender, string property, object value)
+        {
+            Broadcast(sender.ID, () => new CCTEvent(device.Description, property, device.CapabilitiesContract, value, null));
+        }
+
+        //---------------------------------------------------------------
+        // Queries
+        //---------------------------------------------------------------
+        internal List<CCTResourceDescription> Related(Session session, Device device, string type)
+        {
+            IEnumerable<Device> related = Enumerable.Empty<Device>();
+            switch (device.Type + "/" + type)
+            {
+                case "Address/Terminal":
+                case "User/Terminal":
+                    related = device.Terminals;
+                    break;
+                case "Terminal/Address":
+                    related = new[] { device.Address };
+                    break;
+                case "User/User":
+                    related = _devices.Where(d => d.Type == "User" && d.SupervisorName == device.Name);
+                    break;
+            }
+            return related.Select(d => d.Description).ToList();
+        }
+
+        /// <summary>
+        /// A property read: returns false when the device has no such property.
+        /// </summary>
+        internal bool TryGetProperty(Device device, string name, out object value)
+        {
+            value = null;
+            switch (device.Type + "/" + name)
+            {
+                case "Address/StateReasonMessage":
+                case "Terminal/StateReasonMessage":
+                case "User/StateReasonMessage":
+                    value = device.State.Reason == "Default" ? "" : device.State.Reason;
+                    return true;
+                case "Address/URI":
+                    value = "tel:" + device.Name;
+                    return true;
+                case "Terminal/ContactTypes":
+                case "User/ContactTypes":
+                    value = new List<string>(device.ContactTypes);
+                    return true;
+                case "Terminal/DefaultContactType":
+                    value = device.ContactTypes.FirstOrDefault() ?? "";
+                    return true;
+                case "User/FirstName":
+                    value = device.FirstName;
+                    return true;
+                case "User/LastName":
+                    value = device.LastName;
+                    return true;
+                case "User/FullName":
+                    value = device.LastName + ", " + device.FirstName;
+                    return true;
+                case "User/Supervisor":
+                    Device supervisor = _devices.FirstOrDefault(d => d.Type == "User" && d.Name == device.SupervisorName);
+                    value = supervisor == null ? null : supervisor.Description;
+                    return true;
+            }
+            return false;
+        }
+    }
+}
