@@ -1429,7 +1429,7 @@ namespace Minotra.CCT
         /// allow Append together with the Seek and SetLength calls rotation needs; Init then seeks
         /// to the end to get append behaviour.
         /// </summary>
-        public CircularFileStream(string path, long maxFileLength, int maxFileCount, FileMode mode) : base(path, BaseFileMode(mode), FileAccess.Write)
+        public CircularFileStream(string path, long maxFileLength, int maxFileCount, FileMode mode) : base(path, BaseFileMode(mode), FileAccess.Write, FileShare.Read)
         {
             Init(path, maxFileLength, maxFileCount, mode);
         }
@@ -1589,7 +1589,13 @@ namespace Minotra.CCT
                     // same handle. Example: base "app", offset 0, unnumbered, 5 files: the loop
                     // deletes app_4, moves app_3 to app_4, app_2 to app_3, app_1 to app_2, then
                     // copies app.log to app_1.
-                    System.IO.File.Copy(Name, dest, true);
+                    // Read through a stream that lets this one keep writing (File.Copy does not
+                    // on Mono, whose default share for a writer is None).
+                    using (FileStream live = new FileStream(Name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (FileStream copy = new FileStream(dest, FileMode.Create, FileAccess.Write))
+                    {
+                        live.CopyTo(copy);
+                    }
                     this.SetLength(0);
                 }
             }
