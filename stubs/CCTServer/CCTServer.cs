@@ -65,13 +65,14 @@ namespace Minotra.CCT.Stubs
             _serviceHost = host;
         }
 
-        /// <summary>Stops listening; every open session ends as if its channel was aborted.</summary>
+        /// <summary>Tells every session that the server shuts down, ends them and stops listening.</summary>
         public void Stop()
         {
             ServiceHost host = _serviceHost;
             _serviceHost = null;
             if (host == null)
                 return;
+            ChangeState("Shutdown");
             Model.EndAllSessions(this);
             host.Abort();
         }

@@ -28,9 +28,7 @@ namespace Minotra.CCT.Stubs
             _callback = callback;
             ID = Guid.NewGuid();
             Options = options ?? new Dictionary<string, string>();
-            string name;
-            Options.TryGetValue("ApplicationName", out name);
-            ApplicationName = name;
+            ApplicationName = Option("ApplicationName");
             Description = new CCTResourceDescription(ID, "Session", "Session", "", CCTResourcePermissions.All);
             Thread sender = new Thread(SendLoop);
             sender.IsBackground = true;
@@ -43,6 +41,12 @@ namespace Minotra.CCT.Stubs
         public Guid ID { get; private set; }
         public long Number { get; set; }
         public Dictionary<string, string> Options { get; private set; }
+
+        public string Option(string name)
+        {
+            string value;
+            return Options.TryGetValue(name, out value) ? value : null;
+        }
         public string ApplicationName { get; set; }
         public DateTime LastLoginTime { get; set; }
         public int CodesEnabled { get; set; }
@@ -105,13 +109,16 @@ namespace Minotra.CCT.Stubs
                 Post(callback => callback.RemoveCodes(codes));
         }
 
-        /// <summary>Ends the session: on logout, channel close or abort, or server stop.</summary>
+        /// <summary>Ends the session (on logout, channel close or abort, or server stop) once what is queued is sent.</summary>
         public void End()
         {
             if (Interlocked.Exchange(ref _ended, 1) != 0)
                 return;
             Model.RemoveSession(this);
+            ManualResetEvent sent = new ManualResetEvent(false);
+            _outgoing.Add(callback => sent.Set());
             _outgoing.CompleteAdding();
+            sent.WaitOne(2000);
             Server.Write("Session {0} ({1}) ended.", Number, ApplicationName);
         }
     }
@@ -233,7 +240,7 @@ namespace Minotra.CCT.Stubs
             Session current = Current;
             List<CCTSessionInfo> infos = Model.Sessions
                 .Where(s => appName == null || s.ApplicationName == appName)
-                .Select(s => new CCTSessionInfo(s.ID, s.Number, "", s.ApplicationName, s.Server.Uri.Host))
+                .Select(s => new CCTSessionInfo(s.ID, s.Number, "", s.ApplicationName, s.Option("Workstation") ?? ""))
                 .ToList();
             return new ReadOnlyCollection<CCTSessionInfo>(infos);
         }

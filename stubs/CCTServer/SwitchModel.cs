@@ -309,7 +309,7 @@ namespace Minotra.CCT.Stubs
         internal List<CCTResourceDescription> Related(Session session, Device device, string type)
         {
             IEnumerable<Device> related = Enumerable.Empty<Device>();
-            switch (device.Type + "/" + type)
+            switch ((device == null ? "Session" : device.Type) + "/" + type)
             {
                 case "Address/Terminal":
                 case "User/Terminal":

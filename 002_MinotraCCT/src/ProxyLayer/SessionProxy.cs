@@ -498,8 +498,9 @@ namespace Minotra.CCT.ProxyLayer
 				_toolkit.SendLinkStateNotification(args);
 			}
 
-			// If we're losing our active connections then see if we should bail
-			if (ActiveChannel == null && _toolkit.AutoReconnect == false)
+			// If we're losing our active connections then see if we should bail. A disposed
+			// session has already left the toolkit, which may hold a newer session by now.
+			if (ActiveChannel == null && _toolkit.AutoReconnect == false && IsDisposed == false)
 			{
 				_toolkit.InternalDisconnect();
 			}
