@@ -145,7 +145,7 @@ namespace Minotra.CCT.Stubs
                 lock (_sessions)
                     _sessions.TryGetValue(OperationContext.Current.SessionId, out session);
                 if (session == null || session.Ended)
-                    throw new FaultException<OperationFailureFault>(new OperationFailureFault("The session is not logged in.", "Session", 15), "The session is not logged in.");
+                    throw Faults.OperationFailure("Session", Faults.InvalidRequest, "The session is not logged in.");
                 return session;
             }
         }
@@ -227,7 +227,7 @@ namespace Minotra.CCT.Stubs
         {
             Session session = Current;
             if (Model.Get(id) == null)
-                throw OperationFailure("MarkResourceForAcquisition", 34, "No such resource.");
+                throw Faults.OperationFailure("MarkResourceForAcquisition", 34, "No such resource.");
         }
 
         public void AcquireResources()
@@ -250,7 +250,7 @@ namespace Minotra.CCT.Stubs
             Session current = Current;
             Session target = Model.FindSession(id);
             if (target == null)
-                throw OperationFailure("ForceDisconnectSession", 34, "No session has this ID.");
+                throw Faults.OperationFailure("ForceDisconnectSession", 34, "No session has this ID.");
             target.SendEvent(target.ID, new CCTEvent(target.Description, null, "SessionForceDisconnect"));
             return true;
         }
@@ -259,7 +259,7 @@ namespace Minotra.CCT.Stubs
         {
             Session session = Current;
             if (id != session.ID && Model.Get(id) == null)
-                throw new FaultException<ResourceNotFoundFault>(new ResourceNotFoundFault("No such resource.", id), "No such resource.");
+                throw Faults.ResourceNotFound(id);
         }
 
         //---------------------------------------------------------------
@@ -292,7 +292,7 @@ namespace Minotra.CCT.Stubs
             lock (Model.SyncRoot)
                 device = Model.Get(id);
             if (device == null)
-                throw new FaultException<ResourceNotFoundFault>(new ResourceNotFoundFault("No such resource.", id), "No such resource.");
+                throw Faults.ResourceNotFound(id);
             return device;
         }
 
@@ -333,32 +333,24 @@ namespace Minotra.CCT.Stubs
         {
             Session session = Current;
             Device device = Resource(id);
-            object value;
             lock (Model.SyncRoot)
-            {
-                if (Model.TryGetProperty(device, propertyName, out value))
-                    return value;
-            }
-            throw new FaultException<MethodNotFoundFault>(new MethodNotFoundFault("No such property.", propertyName), "No such property: " + propertyName);
+                return Model.GetProperty(session, device, propertyName);
         }
 
         public void SetPropertyValue(Guid id, string propertyName, object value)
         {
             Session session = Current;
             Device device = Resource(id);
-            throw new FaultException<MethodNotFoundFault>(new MethodNotFoundFault("No such property.", propertyName), "No such property: " + propertyName);
+            lock (Model.SyncRoot)
+                Model.SetProperty(session, device, propertyName, value);
         }
 
         public object CallMethod(Guid id, string methodName, params object[] args)
         {
             Session session = Current;
             Device device = Resource(id);
-            throw new FaultException<MethodNotFoundFault>(new MethodNotFoundFault("No such method.", methodName), "No such method: " + methodName);
-        }
-
-        internal static FaultException<OperationFailureFault> OperationFailure(string operation, int error, string message)
-        {
-            return new FaultException<OperationFailureFault>(new OperationFailureFault(message, operation, error), message);
+            lock (Model.SyncRoot)
+                return Model.Call(session, device, methodName, args);
         }
     }
 }

@@ -37,16 +37,36 @@ namespace Minotra.CCT.Stubs
         public CCTResourceState State { get; set; }
         public List<string> Capabilities { get; private set; }
 
-        // Addresses and terminals
+        // Addresses, terminals and the parts of a call
         public Device Address { get; set; }
+        public Device Terminal { get; set; }
+        public Device Connection { get; set; }
+        public Device Contact { get; set; }
         public List<Device> Terminals { get; private set; }
         public List<string> ContactTypes { get; private set; }
+
+        // Addresses and terminals: features
+        public bool DoNotDisturb { get; set; }
+        public ArrayList Forwarding { get; set; }
+        public CCTMessageWaiting MessageWaiting { get; set; }
+        public bool Controlled { get; set; }
+        public Device Agent { get; set; }
 
         // Users
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string LoginID { get; set; }
+        public string Password { get; set; }
         public string SupervisorName { get; set; }
+        public bool LoggedIn { get; set; }
+        public bool Ready { get; set; }
+        public string ReasonCode { get; set; }
+        public Device LoginTerminal { get; set; }
+        public Device VoiceTerminal { get; set; }
+        public List<string> OffsiteSettings { get; set; }
+        public CCTServerEndpoint OffsiteServer { get; set; }
+        public List<string> OffsiteStatus { get; set; }
+        public CCTUserNotification Notification { get; set; }
 
         public CCTResourceCapabilities CapabilitiesContract
         {
@@ -72,13 +92,13 @@ namespace Minotra.CCT.Stubs
     }
 
     /// <summary>The switch: its devices, codes and the sessions that see them.</summary>
-    public class SwitchModel
+    public partial class SwitchModel
     {
         private static readonly string[] AddressCapabilities = { "Originate", "DoNotDisturb", "Forward", "GetMessageWaiting", "SetMessageWaiting" };
         private static readonly string[] RoutePointCapabilities = { "Control", "GetControlStatus", "Release" };
         private static readonly string[] TerminalCapabilities = { "Originate", "DoNotDisturb", "Forward" };
         private static readonly string[] AgentTerminalCapabilities = { "Login", "Logout", "SetReadyStatus", "GetReadyStatus", "SetNotReadyReason", "GetNotReadyReason" };
-        private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "GetSupervisor" };
+        private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "GetSupervisor", "SetOffsiteServer", "GetOffsiteStatus", "LoginOffsite", "RecoverOffsite" };
 
         private readonly object _lock = new object();
         private readonly List<Device> _devices = new List<Device>();
@@ -120,9 +140,20 @@ namespace Minotra.CCT.Stubs
                 user.FirstName = (string)e.Attribute("firstName") ?? "";
                 user.LastName = (string)e.Attribute("lastName") ?? "";
                 user.LoginID = (string)e.Attribute("loginId");
+                user.Password = (string)e.Attribute("password");
+                XElement offsite = e.Element("offsite");
+                if (offsite != null)
+                {
+                    user.OffsiteSettings = new List<string> { "Mode=" + (string)offsite.Attribute("mode") };
+                    foreach (string flag in new[] { "mandatory", "alternatePhoneAllowed" })
+                        if ((string)offsite.Attribute(flag) == "True")
+                            user.OffsiteSettings.Add(char.ToUpperInvariant(flag[0]) + flag.Substring(1) + "=True");
+                    user.OffsiteSettings.AddRange(offsite.Elements("phone").Select(p => "Phone=" + p.Value));
+                }
                 user.SupervisorName = (string)e.Attribute("supervisor");
                 foreach (string name in Words((string)e.Attribute("terminals")))
                     user.Terminals.Add(model.Find("Terminal", name));
+                user.VoiceTerminal = user.Terminals.FirstOrDefault();
                 user.ContactTypes.AddRange(user.Terminals.SelectMany(t => t.ContactTypes).Distinct());
                 if (user.Specialization != "Supervisor")
                     user.Capabilities.AddRange(AgentCapabilities);
@@ -323,46 +354,6 @@ namespace Minotra.CCT.Stubs
                     break;
             }
             return related.Select(d => d.Description).ToList();
-        }
-
-        /// <summary>
-        /// A property read: returns false when the device has no such property.
-        /// </summary>
-        internal bool TryGetProperty(Device device, string name, out object value)
-        {
-            value = null;
-            switch (device.Type + "/" + name)
-            {
-                case "Address/StateReasonMessage":
-                case "Terminal/StateReasonMessage":
-                case "User/StateReasonMessage":
-                    value = device.State.Reason == "Default" ? "" : device.State.Reason;
-                    return true;
-                case "Address/URI":
-                    value = "tel:" + device.Name;
-                    return true;
-                case "Terminal/ContactTypes":
-                case "User/ContactTypes":
-                    value = new List<string>(device.ContactTypes);
-                    return true;
-                case "Terminal/DefaultContactType":
-                    value = device.ContactTypes.FirstOrDefault() ?? "";
-                    return true;
-                case "User/FirstName":
-                    value = device.FirstName;
-                    return true;
-                case "User/LastName":
-                    value = device.LastName;
-                    return true;
-                case "User/FullName":
-                    value = device.LastName + ", " + device.FirstName;
-                    return true;
-                case "User/Supervisor":
-                    Device supervisor = _devices.FirstOrDefault(d => d.Type == "User" && d.Name == device.SupervisorName);
-                    value = supervisor == null ? null : supervisor.Description;
-                    return true;
-            }
-            return false;
         }
     }
 }

@@ -42,9 +42,12 @@ namespace Minotra.CCT.Tests
             return toolkit;
         }
 
-        public ISession Connect(Toolkit toolkit)
+        /// <summary>Connects and reads the addresses, which acquires the session's resources.</summary>
+        public static ISession ConnectAndAcquire(Toolkit toolkit)
         {
-            return toolkit.Connect();
+            ISession session = toolkit.Connect();
+            Assert.NotEmpty(session.Addresses);
+            return session;
         }
 
         public void Dispose()

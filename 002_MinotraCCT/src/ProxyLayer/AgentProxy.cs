@@ -868,7 +868,7 @@ namespace Minotra.CCT.ProxyLayer
                     // If the cached value is empty, read it (triggering the cache update).
                     // Otherwise just use the cached value.
                     //
-                    this.PropertyGetCheck("IsReady");
+                    this.PropertyGetCheck("OffsiteStatus");
 
                     if (isSet)
                     {
