@@ -93,6 +93,9 @@ namespace Minotra.CCT.Stubs
                 case "User/OffsiteServer":
                     return device.OffsiteServer;
             }
+            object value;
+            if (TryGetCallProperty(device, name, out value))
+                return value;
             Device agent = AgentOf(device);
             if (agent != null)
             {
@@ -148,6 +151,8 @@ namespace Minotra.CCT.Stubs
                     device.OffsiteServer = value as CCTServerEndpoint;
                     return;
             }
+            if (TrySetCallProperty(device, name, value))
+                return;
             Device agent = AgentOf(device);
             if (agent != null && (name == "IsReady" || name == "NotReadyReasonCode"))
             {
@@ -168,6 +173,9 @@ namespace Minotra.CCT.Stubs
         internal object Call(Session session, Device device, string name, object[] args)
         {
             args = args ?? new object[0];
+            object result;
+            if (TryCallOnCall(device, name, args, out result))
+                return result;
             switch (device.Type + "/" + name)
             {
                 case "User/Login":

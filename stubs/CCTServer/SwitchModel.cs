@@ -19,9 +19,10 @@ namespace Minotra.CCT.Stubs
         {
         }
 
-        public Device(Guid id, string type, string specialization, string name)
+        public Device(Guid id, string type, string specialization, string name, CCTResourcePermissions permissions = CCTResourcePermissions.All)
         {
-            Description = new CCTResourceDescription(id, name, type, specialization ?? "", CCTResourcePermissions.All);
+            Description = new CCTResourceDescription(id, name, type, specialization ?? "", permissions);
+            Props = new Dictionary<string, object>();
             State = new CCTResourceState("InService", "", "Default");
             Capabilities = new List<string>();
             Terminals = new List<Device>();
@@ -36,6 +37,10 @@ namespace Minotra.CCT.Stubs
         public bool IsAgent { get { return Specialization == "Agent"; } }
         public CCTResourceState State { get; set; }
         public List<string> Capabilities { get; private set; }
+        public bool IsLocal { get { return Description.Permissions != CCTResourcePermissions.None; } }
+
+        /// <summary>Values a contact or a terminal connection carries (attached data, UUI, mute ...).</summary>
+        public Dictionary<string, object> Props { get; private set; }
 
         // Addresses, terminals and the parts of a call
         public Device Address { get; set; }
@@ -50,6 +55,7 @@ namespace Minotra.CCT.Stubs
         public ArrayList Forwarding { get; set; }
         public CCTMessageWaiting MessageWaiting { get; set; }
         public bool Controlled { get; set; }
+        public bool ForcedAnswer { get; set; }
         public Device Agent { get; set; }
 
         // Users
@@ -96,8 +102,8 @@ namespace Minotra.CCT.Stubs
     {
         private static readonly string[] AddressCapabilities = { "Originate", "DoNotDisturb", "Forward", "GetMessageWaiting", "SetMessageWaiting" };
         private static readonly string[] RoutePointCapabilities = { "Control", "GetControlStatus", "Release" };
-        private static readonly string[] TerminalCapabilities = { "Originate", "DoNotDisturb", "Forward" };
-        private static readonly string[] AgentTerminalCapabilities = { "Login", "Logout", "SetReadyStatus", "GetReadyStatus", "SetNotReadyReason", "GetNotReadyReason" };
+        private static readonly string[] TerminalCapabilities = { "Originate", "DoNotDisturb", "Forward", "Pickup", "PickupFromGroup" };
+        private static readonly string[] AgentTerminalCapabilities = { "Login", "Logout", "SetReadyStatus", "GetReadyStatus", "SetNotReadyReason", "GetNotReadyReason", "CallSupervisor" };
         private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "GetSupervisor", "SetOffsiteServer", "GetOffsiteStatus", "LoginOffsite", "RecoverOffsite" };
 
         private readonly object _lock = new object();
@@ -105,6 +111,7 @@ namespace Minotra.CCT.Stubs
         private readonly Dictionary<Guid, Device> _byId = new Dictionary<Guid, Device>();
         private readonly List<CCTCode> _codes = new List<CCTCode>();
         private readonly List<string> _applications = new List<string>();
+        private readonly Dictionary<string, List<string>> _groups = new Dictionary<string, List<string>>();
         private readonly List<Session> _sessions = new List<Session>();
         private readonly Dictionary<string, DateTime> _lastLogins = new Dictionary<string, DateTime>();
         private long _sessionNumbers;
@@ -126,12 +133,15 @@ namespace Minotra.CCT.Stubs
             foreach (XElement e in root.Elements("terminal"))
             {
                 Device terminal = new Device("Terminal", (string)e.Attribute("type"), (string)e.Attribute("name"));
+                terminal.ForcedAnswer = (string)e.Attribute("forcedAnswer") == "true";
                 terminal.Address = model.Find("Address", (string)e.Attribute("address"));
                 terminal.Address.Terminals.Add(terminal);
                 terminal.ContactTypes.AddRange(Words((string)e.Attribute("contactTypes")));
                 terminal.Capabilities.AddRange(TerminalCapabilities);
                 if (terminal.IsAgent)
                     terminal.Capabilities.AddRange(AgentTerminalCapabilities);
+                if (terminal.ForcedAnswer)
+                    terminal.Capabilities.Add("ForcedAnswer");
                 model.Add(terminal);
             }
             foreach (XElement e in root.Elements("user"))
@@ -161,6 +171,8 @@ namespace Minotra.CCT.Stubs
             }
             foreach (XElement e in root.Elements("code"))
                 model._codes.Add(new CCTCode((int)e.Attribute("type"), (string)e.Attribute("number"), (string)e.Attribute("name")));
+            foreach (XElement e in root.Elements("group"))
+                model._groups[(string)e.Attribute("name")] = Words((string)e.Attribute("addresses")).ToList();
             foreach (XElement e in root.Elements("application"))
                 model._applications.Add((string)e.Attribute("name"));
             return model;
@@ -340,7 +352,7 @@ namespace Minotra.CCT.Stubs
         internal List<CCTResourceDescription> Related(Session session, Device device, string type)
         {
             IEnumerable<Device> related = Enumerable.Empty<Device>();
-            switch ((device == null ? "Session" : device.Type) + "/" + type)
+            switch ((device == null ? "Session" : device.Type) + "/" + (type ?? ""))
             {
                 case "Address/Terminal":
                 case "User/Terminal":
@@ -351,6 +363,24 @@ namespace Minotra.CCT.Stubs
                     break;
                 case "User/User":
                     related = _devices.Where(d => d.Type == "User" && d.SupervisorName == device.Name);
+                    break;
+                case "Session/Contact":
+                    related = _devices.Where(d => d.Type == "Contact" && InScope(d));
+                    break;
+                case "Address/Connection":
+                    related = _devices.Where(d => d.Type == "Connection" && d.Address == device);
+                    break;
+                case "Terminal/TermConn":
+                    related = _devices.Where(d => d.Type == "TermConn" && d.Terminal == device);
+                    break;
+                case "Connection/TermConn":
+                    related = TermConns(device);
+                    break;
+                case "Connection/":
+                    related = new[] { device.Address, device.Contact };
+                    break;
+                case "TermConn/":
+                    related = new[] { device.Terminal, device.Connection, device.Connection.Address, device.Connection.Contact };
                     break;
             }
             return related.Select(d => d.Description).ToList();

@@ -657,10 +657,10 @@ namespace Minotra.CCT.ProxyLayer
 		/// </summary>
 		public ITerminalConnection Pickup(ITerminalConnection origTermConn, IAddress destAddress)
 		{
-			Session.CheckTermConnArgument(origTermConn, "origTermConn");
+			TermConnProxy origTermConnProxy = Session.CheckTermConnArgument(origTermConn, "origTermConn");
 			AddressProxy destAddrProxy = Session.CheckAddressArgument(destAddress, "destAddress");
 
-			return CallRemoteMethod("Pickup", new object[] { destAddrProxy }) as ITerminalConnection;
+			return CallRemoteMethod("Pickup", new object[] { origTermConnProxy, destAddrProxy }) as ITerminalConnection;
 		}
 
 		/// <summary>
