@@ -1,5 +1,7 @@
-// Example: connects to a CCT server with the toolkit, prints the session's resources and the
-// events it receives, then disconnects. Usage: mono Example.exe [server] [port]
+// Example: connects to a CCT server with the toolkit, prints the session's resources, logs the
+// first agent in (ready, then not ready with a reason code), places a call from the agent's
+// address to another address, answers, holds, unholds and hangs it up there, logs the agent out
+// and disconnects, printing the events it receives. Usage: mono Example.exe [server] [port]
 using System;
 using System.Threading;
 using Minotra.CCT;
@@ -44,6 +46,37 @@ namespace Example
                 Console.WriteLine("User     {0,-10} {1} ({2})", user.UserID, user.FullName, user.UserType);
             foreach (IAgent agent in session.Agents)
                 Console.WriteLine("Agent    {0,-10} supervisor: {1}", agent.UserID, agent.Supervisor == null ? "-" : agent.Supervisor.UserID);
+
+            session.ConnectionStateChanged += toolkit.CreateEventHandler(new ConnectionStateEventHandler(e => Console.WriteLine("Event: {0}", e)));
+            session.TermConnStateChanged += toolkit.CreateEventHandler(new TermConnStateEventHandler(e => Console.WriteLine("Event: {0}", e)));
+            session.ContactEnteringScope += toolkit.CreateEventHandler(new ContactScopeEventHandler(e => Console.WriteLine("Event: {0}", e)));
+            session.ContactLeavingScope += toolkit.CreateEventHandler(new ContactScopeEventHandler(e => Console.WriteLine("Event: {0}", e)));
+
+            // An agent's working session: log in, ready, not ready with a reason code, a call, log out.
+            IAgent first = session.Agents[0];
+            IAgentTerminal agentTerminal = first.Terminals[0];
+            IAddress agentAddress = agentTerminal.RelatedAddresses[0];
+            first.Login(AgentState.NotReady);
+            first.IsReady = true;
+            session.ContactCenterCodesEnabled = ContactCenterCodesEnabledLevel.CustomerDefined;
+            ContactCenterCode reason = session.NotReadyReasonCodes[0];
+            first.NotReadyReasonCode = reason.Number;
+            Console.WriteLine("Agent {0}: logged in {1}, {2} ({3})", first.UserID, first.IsLoggedIn, first.ReadyState, reason.DisplayName);
+
+            IAddress other = Array.Find(session.Addresses, a => a != agentAddress && a.RelatedTerminals.Length > 0);
+            IContact contact = agentAddress.Originate(agentTerminal, other.Name);
+            Console.WriteLine("Calling {0}: contact {1}", other.Name, contact.ID);
+            ITerminalConnection ringing = null;
+            for (int i = 0; i < 50 && ringing == null; i++)
+            {
+                Thread.Sleep(100);
+                ringing = Array.Find(other.RelatedTerminals[0].TerminalConnections, t => t.CurrentState == TerminalConnectionState.Ringing);
+            }
+            ringing.Answer();
+            ringing.Hold();
+            ringing.Unhold();
+            contact.Drop();
+            first.Logout();
 
             Thread.Sleep(1000);
             toolkit.Disconnect();
