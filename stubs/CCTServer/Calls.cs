@@ -14,7 +14,7 @@ namespace Minotra.CCT.Stubs
     public partial class SwitchModel
     {
         private static readonly Regex Dialable = new Regex(@"^\+?[0-9*#]+$");
-        private static readonly string[] ContactCapabilities = { "Drop", "AddParty", "GetAttachedData", "SetAttachedData", "GetUUI", "SetUUI", "GetIntrinsics", "SetIntrinsics", "GetCallingTerminal", "GetOriginalDestination", "GetLastRedirectedAddress" };
+        private static readonly string[] ContactCapabilities = { "Drop", "AddParty", "BargeIn", "Observe", "Whisper", "GetAttachedData", "SetAttachedData", "GetUUI", "SetUUI", "GetIntrinsics", "SetIntrinsics", "GetCallingTerminal", "GetOriginalDestination", "GetLastRedirectedAddress" };
         private static readonly string[] ContactProperties = { "CalledAddress", "CallingAddress", "CallingTerminal", "Data", "UUI", "OriginalDestination", "LastRedirectedAddress", "MainContactID", "IsMonitored", "HasRoutePointConnection" };
         private int _contactNumbers = 1000;
         private int _legNumbers;
@@ -138,6 +138,8 @@ namespace Minotra.CCT.Stubs
                     return new[] { "Reject", "Disconnect", "Redirect", "Park" };
                 case "Disconnected":
                     return new string[0];
+                case "Queued":
+                    return new[] { "Route", "Retrieve", "GiveSilence", "GiveBusy", "GiveOverflow", "GiveRingback", "GiveMusic", "GiveRAN", "GiveIVR", "Disconnect" };
                 default:
                     return new[] { "Disconnect", "Park" };
             }
@@ -152,10 +154,14 @@ namespace Minotra.CCT.Stubs
                     caps.Add("Answer");
                     break;
                 case "Active":
-                    caps.AddRange(new[] { "Hold", "GenerateDTMF", "Mute" });
+                    caps.AddRange(new[] { "Hold", "GenerateDTMF", "Mute", "BlindTransfer", "InitiateTransfer", "InitiateConference", "Consult", "JoinConference" });
                     break;
                 case "Held":
                     caps.Add("Unhold");
+                    if (termConn.Props.ContainsKey("TransferConsultContact") && termConn.Props["TransferConsultContact"] != null)
+                        caps.Add("CompleteTransfer");
+                    if (termConn.Props.ContainsKey("ConferenceConsultContact") && termConn.Props["ConferenceConsultContact"] != null)
+                        caps.Add("CompleteConference");
                     break;
             }
             if (termConn.Specialization == "Agent")
@@ -210,6 +216,8 @@ namespace Minotra.CCT.Stubs
             Device address = _devices.FirstOrDefault(d => d.Type == "Address" && d.IsLocal && d.Name == destination);
             if (address == null)
                 return NewConnection(RemoteAddress(destination), contact, "Alerting", reason);
+            if (address.Specialization == "RoutePoint")
+                return Queue(address, contact, reason);
             Device connection = NewConnection(address, contact, "Alerting", reason);
             foreach (Device terminal in address.Terminals)
             {
@@ -325,7 +333,8 @@ namespace Minotra.CCT.Stubs
         //---------------------------------------------------------------
         private bool TryCallOnCall(Device device, string name, object[] args, out object result)
         {
-            result = null;
+            if (TryCallFeature(device, name, args, out result))
+                return true;
             switch (device.Type + "/" + name)
             {
                 case "Address/Originate":
@@ -461,7 +470,7 @@ namespace Minotra.CCT.Stubs
                         break;
                 }
             }
-            if (device.Type == "Connection" || !device.Props.ContainsKey(name))
+            if (!device.Props.ContainsKey(name))
                 return false;
             value = device.Props[name];
             return true;

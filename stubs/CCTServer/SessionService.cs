@@ -53,6 +53,9 @@ namespace Minotra.CCT.Stubs
         public CCTResourceDescription Description { get; private set; }
         public bool Ended { get { return _ended != 0; } }
 
+        /// <summary>The supervisor whose terminal is this session's workstation, or null.</summary>
+        public Device Supervisor { get; set; }
+
         private void SendLoop()
         {
             foreach (Action<ICCTSessionCallback> send in _outgoing.GetConsumingEnumerable())
@@ -85,6 +88,9 @@ namespace Minotra.CCT.Stubs
         /// <summary>Numbers the event in this session's sequence and queues it.</summary>
         public void SendEvent(Guid sender, CCTEvent evt)
         {
+            evt.Resource = Model.Describe(this, evt.Resource);
+            if (evt.RelatedResources != null)
+                evt.RelatedResources = evt.RelatedResources.Select(r => Model.Describe(this, r)).ToList();
             lock (_outgoing)
             {
                 evt.Sequence = Interlocked.Increment(ref _sequence);
@@ -172,7 +178,7 @@ namespace Minotra.CCT.Stubs
             }
             else
             {
-                List<CCTResourceDescription> resources = Model.SessionResources();
+                List<CCTResourceDescription> resources = Model.SessionResources(session);
                 session.Post(callback => callback.CreateSessionResources(resources));
                 session.Post(callback => callback.SessionSetupComplete(true, ""));
             }
@@ -299,7 +305,7 @@ namespace Minotra.CCT.Stubs
         public CCTResourceDescription GetResource(Guid id)
         {
             Session session = Current;
-            return id == session.ID ? session.Description : Resource(id).Description;
+            return id == session.ID ? session.Description : Model.Describe(session, Resource(id).Description);
         }
 
         public CCTResourceState GetResourceState(Guid id)
@@ -323,9 +329,8 @@ namespace Minotra.CCT.Stubs
             Session session = Current;
             lock (Model.SyncRoot)
             {
-                if (id == session.ID)
-                    return Model.Related(session, null, resourceType);
-                return Model.Related(session, Resource(id), resourceType);
+                List<CCTResourceDescription> related = Model.Related(session, id == session.ID ? null : Resource(id), resourceType);
+                return (List<CCTResourceDescription>)Model.Describe(session, related);
             }
         }
 
@@ -334,7 +339,7 @@ namespace Minotra.CCT.Stubs
             Session session = Current;
             Device device = Resource(id);
             lock (Model.SyncRoot)
-                return Model.GetProperty(session, device, propertyName);
+                return Model.Describe(session, Model.GetProperty(session, device, propertyName));
         }
 
         public void SetPropertyValue(Guid id, string propertyName, object value)
@@ -350,7 +355,7 @@ namespace Minotra.CCT.Stubs
             Session session = Current;
             Device device = Resource(id);
             lock (Model.SyncRoot)
-                return Model.Call(session, device, methodName, args);
+                return Model.Describe(session, Model.Call(session, device, methodName, args));
         }
     }
 }

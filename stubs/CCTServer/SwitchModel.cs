@@ -100,9 +100,10 @@ namespace Minotra.CCT.Stubs
     /// <summary>The switch: its devices, codes and the sessions that see them.</summary>
     public partial class SwitchModel
     {
-        private static readonly string[] AddressCapabilities = { "Originate", "DoNotDisturb", "Forward", "GetMessageWaiting", "SetMessageWaiting" };
-        private static readonly string[] RoutePointCapabilities = { "Control", "GetControlStatus", "Release" };
-        private static readonly string[] TerminalCapabilities = { "Originate", "DoNotDisturb", "Forward", "Pickup", "PickupFromGroup" };
+        private static readonly string[] AddressCapabilities = { "Originate", "Transfer", "Conference", "Consult", "DoNotDisturb", "Forward", "GetMessageWaiting", "SetMessageWaiting", "BargeIn", "Observe", "Whisper" };
+        private static readonly string[] RoutePointCapabilities = { "Control", "GetControlStatus", "Release", "GiveBusy", "GiveIVR", "GiveMusic", "GiveOverflow", "GiveRAN", "GiveRingback", "GiveSilence" };
+        private static readonly string[] TerminalCapabilities = { "Originate", "Transfer", "Conference", "Consult", "DoNotDisturb", "Forward", "Pickup", "PickupFromGroup" };
+        private static readonly string[] MonitoringCapabilities = { "BargeIn", "Observe", "Whisper", "NonSkillsetBargeIn", "NonSkillsetObserve" };
         private static readonly string[] AgentTerminalCapabilities = { "Login", "Logout", "SetReadyStatus", "GetReadyStatus", "SetNotReadyReason", "GetNotReadyReason", "CallSupervisor" };
         private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "GetSupervisor", "SetOffsiteServer", "GetOffsiteStatus", "LoginOffsite", "RecoverOffsite" };
 
@@ -139,7 +140,7 @@ namespace Minotra.CCT.Stubs
                 terminal.ContactTypes.AddRange(Words((string)e.Attribute("contactTypes")));
                 terminal.Capabilities.AddRange(TerminalCapabilities);
                 if (terminal.IsAgent)
-                    terminal.Capabilities.AddRange(AgentTerminalCapabilities);
+                    terminal.Capabilities.AddRange(AgentTerminalCapabilities.Concat(MonitoringCapabilities));
                 if (terminal.ForcedAnswer)
                     terminal.Capabilities.Add("ForcedAnswer");
                 model.Add(terminal);
@@ -236,6 +237,9 @@ namespace Minotra.CCT.Stubs
                 string account = session.ApplicationName ?? "";
                 session.LastLoginTime = _lastLogins.TryGetValue(account, out previous) ? previous : DateTime.UtcNow;
                 _lastLogins[account] = DateTime.UtcNow;
+                // A session whose workstation is a supervisor's terminal is that supervisor's.
+                Device workstation = _devices.FirstOrDefault(d => d.Type == "Terminal" && d.Name == session.Option("Workstation"));
+                session.Supervisor = _devices.FirstOrDefault(d => d.Type == "User" && d.Specialization.EndsWith("Supervisor", StringComparison.Ordinal) && d.Terminals.Contains(workstation));
                 _sessions.Add(session);
             }
         }
@@ -270,11 +274,60 @@ namespace Minotra.CCT.Stubs
         }
 
         /// <summary>Every resource a session sees at login.</summary>
-        internal List<CCTResourceDescription> SessionResources()
+        internal List<CCTResourceDescription> SessionResources(Session session)
         {
             lock (_lock)
-                return _devices.Where(d => d.Type == "Address" || d.Type == "Terminal" || d.Type == "User")
-                    .Select(d => d.Description).ToList();
+                return _devices.Where(d => d.IsLocal && (d.Type == "Address" || d.Type == "Terminal" || d.Type == "User"))
+                    .Select(d => Describe(session, d.Description)).ToList();
+        }
+
+        /// <summary>
+        /// What a session may do with a device: everything, but in a supervisor's session only with
+        /// the supervisor's own devices; its agents' devices are monitored, the others identified.
+        /// </summary>
+        private CCTResourcePermissions Permissions(Session session, Device device)
+        {
+            switch (device.Type)
+            {
+                case "Connection":
+                    return Permissions(session, device.Address);
+                case "TermConn":
+                    return Permissions(session, device.Terminal);
+                case "Contact":
+                    return Connections(device).Aggregate(CCTResourcePermissions.None, (p, c) => p | Permissions(session, c.Address));
+            }
+            Device supervisor = session.Supervisor;
+            if (!device.IsLocal || supervisor == null)
+                return device.Description.Permissions;
+            Func<Device, bool> owns = user => user == device || user.Terminals.Any(t => t == device || t.Address == device);
+            if (owns(supervisor))
+                return CCTResourcePermissions.All;
+            if (_devices.Any(u => u.Type == "User" && u.SupervisorName == supervisor.Name && owns(u)))
+                return CCTResourcePermissions.Monitor;
+            return CCTResourcePermissions.Identify;
+        }
+
+        /// <summary>A device's description as the session sees it (session and gone resources as they are).</summary>
+        internal CCTResourceDescription Describe(Session session, CCTResourceDescription description)
+        {
+            Device device;
+            lock (_lock)
+            {
+                device = description == null ? null : Get(description.ID);
+                if (device == null)
+                    return description;
+                return new CCTResourceDescription(device.Description) { Permissions = Permissions(session, device) };
+            }
+        }
+
+        /// <summary>A result as the session sees it: descriptions in it carry the session's permissions.</summary>
+        internal object Describe(Session session, object value)
+        {
+            CCTResourceDescription description = value as CCTResourceDescription;
+            if (description != null)
+                return Describe(session, description);
+            List<CCTResourceDescription> list = value as List<CCTResourceDescription>;
+            return list == null ? value : list.Select(d => Describe(session, d)).ToList();
         }
 
         //---------------------------------------------------------------
