@@ -111,6 +111,8 @@ namespace Minotra.CCT.Stubs
         private void SetConsult(Device termConn, string property, Device consult)
         {
             termConn.Props[property] = consult == null ? null : consult.Description;
+            termConn.Capabilities.Clear();
+            termConn.Capabilities.AddRange(TermConnCapabilities(termConn));
             SendProperty(termConn, termConn.Terminal, property, termConn.Props[property]);
         }
 
