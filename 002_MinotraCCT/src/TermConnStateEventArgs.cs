@@ -120,7 +120,7 @@ namespace Minotra.CCT
 		public override string ToString()
 		{
 			// Example output is "TermConn X: StateA-->StateB, Reason: R, Caps=[...]". The reason
-			// is left out when it is NotSpecified, and the caps are left out when null.
+			// is left out when it is Default, and the caps are left out when null.
 			string s = string.Format("TermConn {0}: {1}-->{2}", _termConn, _prevState, _newState);
 			if (_reason != Reason.Default)
 				s = string.Format("{0}, Reason: {1}", s, _reason);

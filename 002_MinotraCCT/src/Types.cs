@@ -211,7 +211,7 @@ namespace Minotra.CCT
         public override string ToString()
         {
             string str = String.Format("Address {0}: {1}-->{2}", _name, _prevState, _newState);
-            // The reason is shown only when it carries information; Unknown is omitted from the
+            // The reason is shown only when it carries information; Default is omitted from the
             // text.
             if (_reason != Reason.Default)
             {

@@ -125,7 +125,13 @@ namespace Minotra.CCT.Stubs
                 SendState(device, device.Terminal, device.Terminal, device.Connection, device.Connection.Address, device.Connection.Contact);
             }
             if (ends)
+            {
                 Remove(device);
+                // A pending not-ready or after-call-work state takes effect once the agent's call ends.
+                Device agent = device.Type == "TermConn" ? device.Terminal.Agent : null;
+                if (agent != null && ((string)(agent.Props.ContainsKey("DetailedState") ? agent.Props["DetailedState"] : "")).EndsWith("Pending", StringComparison.Ordinal))
+                    SendReadyStatus(agent);
+            }
         }
 
         private IEnumerable<string> ConnectionCapabilities(Device connection)

@@ -275,7 +275,13 @@ namespace Minotra.CCT.Stubs
         {
             agent.Ready = ready;
             agent.ReasonCode = ready ? null : reasonCode;
+            SendReadyStatus(agent);
+        }
+
+        private void SendReadyStatus(Device agent)
+        {
             CCTReadyStatus status = ReadyStatus(agent);
+            agent.Props["DetailedState"] = status.DetailedState;
             SendProperty(agent, agent, "ReadyStatus", status);
             if (agent.LoginTerminal != null)
                 SendProperty(agent.LoginTerminal, agent.LoginTerminal, "ReadyStatus", status);

@@ -19,6 +19,7 @@ namespace Minotra.CCT.Stubs
     {
         private readonly BlockingCollection<Action<ICCTSessionCallback>> _outgoing = new BlockingCollection<Action<ICCTSessionCallback>>();
         private readonly ICCTSessionCallback _callback;
+        private readonly Thread _sender;
         private long _sequence = -1;
         private int _ended;
 
@@ -30,10 +31,10 @@ namespace Minotra.CCT.Stubs
             Options = options ?? new Dictionary<string, string>();
             ApplicationName = Option("ApplicationName");
             Description = new CCTResourceDescription(ID, "Session", "Session", "", CCTResourcePermissions.All);
-            Thread sender = new Thread(SendLoop);
-            sender.IsBackground = true;
-            sender.Name = "Session callbacks";
-            sender.Start();
+            _sender = new Thread(SendLoop);
+            _sender.IsBackground = true;
+            _sender.Name = "Session callbacks";
+            _sender.Start();
         }
 
         public CCTServer Server { get; private set; }
@@ -124,7 +125,8 @@ namespace Minotra.CCT.Stubs
             ManualResetEvent sent = new ManualResetEvent(false);
             _outgoing.Add(callback => sent.Set());
             _outgoing.CompleteAdding();
-            sent.WaitOne(2000);
+            if (Thread.CurrentThread != _sender)
+                sent.WaitOne(2000);
             Server.Write("Session {0} ({1}) ended.", Number, ApplicationName);
         }
     }

@@ -84,6 +84,33 @@ namespace Minotra.CCT.Tests
         }
 
         [Fact]
+        public void ReadyStateIsPendingWhileOnACall()
+        {
+            using (StandIn standIn = new StandIn())
+            {
+                Toolkit toolkit = standIn.NewToolkit();
+                ISession session = StandIn.ConnectAndAcquire(toolkit);
+                session.ContactCenterCodesEnabled = ContactCenterCodesEnabledLevel.CustomerDefined;
+                Received<UserPropertyEventArgs> changes = new Received<UserPropertyEventArgs>();
+                session.UserPropertyChanged += toolkit.CreateEventHandler(new UserPropertyEventHandler(changes.Add));
+                IAgent agent = Agent(session, "agent1");
+                agent.Login(AgentState.Ready);
+                IContact contact = session.GetAddress("5001").Originate(session.GetTerminal("Line5001"), "6135550100");
+
+                agent.NotReadyReasonCode = "100";
+                changes.Next(e => e.ChangedProperty is ReadyStatusAgentProperty && ((ReadyStatusAgentProperty)e.ChangedProperty).ReadyState == AgentReadyState.NotReadyPending);
+                agent.NotReadyReasonCode = "200";
+                changes.Next(e => e.ChangedProperty is ReadyStatusAgentProperty && ((ReadyStatusAgentProperty)e.ChangedProperty).ReadyState == AgentReadyState.ACWPending);
+                Assert.Equal(AgentReadyState.ACWPending, agent.ReadyState);
+
+                contact.Drop();
+                changes.Next(e => e.ChangedProperty is ReadyStatusAgentProperty && ((ReadyStatusAgentProperty)e.ChangedProperty).ReadyState == AgentReadyState.ACW);
+                Assert.Equal(AgentReadyState.ACW, agent.ReadyState);
+                toolkit.Disconnect();
+            }
+        }
+
+        [Fact]
         public void LoginOfLoggedInAgentIsRefused()
         {
             using (StandIn standIn = new StandIn())

@@ -24,12 +24,11 @@ namespace Minotra.CCT.Tests
         }
 
         [Fact]
-        public void ConfiguredSourceTracesToolkitActivityAndInvalidSettingWarning()
+        public void ConfiguredSourceTracesToolkitActivity()
         {
             new Toolkit();
             string all = string.Join("", TraceFiles("toolkit-trace.log").Select(ReadShared));
             Assert.Contains("--- Toolkit started by", all);
-            Assert.Contains("UseReliableSession value \"sometimes\" is invalid", all);
         }
 
         [Fact]
@@ -95,28 +94,21 @@ namespace Minotra.CCT.Tests
             Assert.DoesNotContain("secret", data);
         }
 
-        [Fact]
-        public void ValidReliableSessionSettingIsRead()
+        /// <summary>Runs a probe in an application domain of its own, whose configuration sets UseReliableSession.</summary>
+        private static T InOwnDomain<T>(string reliableSession, string traceFile, Func<ReliableSessionProbe, T> run)
         {
-            // A second application domain reads its own configuration file.
-            string config = Path.Combine(Path.GetTempPath(), "cct-reliable-" + Guid.NewGuid().ToString("N") + ".config");
+            string config = Path.Combine(Path.GetTempPath(), "cct-config-" + Guid.NewGuid().ToString("N") + ".config");
             File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
-                .Replace("value=\"sometimes\"", "value=\"True\"").Replace("toolkit-trace.log", "reliable-trace.log"));
-            AppDomain domain = AppDomain.CreateDomain("reliable", null, new AppDomainSetup
+                .Replace("value=\"False\"", "value=\"" + reliableSession + "\"").Replace("toolkit-trace.log", traceFile));
+            AppDomain domain = AppDomain.CreateDomain(traceFile, null, new AppDomainSetup
             {
                 ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                 ConfigurationFile = config,
             });
             try
             {
-                using (StandIn standIn = new StandIn())
-                {
-                    ReliableSessionProbe probe = (ReliableSessionProbe)domain.CreateInstanceAndUnwrap(
-                        typeof(ReliableSessionProbe).Assembly.FullName, typeof(ReliableSessionProbe).FullName);
-                    // Mono's NetTcpBinding has no reliable session object, so with the setting on
-                    // the connect fails there (see PLATFORM notes in the README).
-                    Assert.Equal(typeof(NullReferenceException).Name, probe.ConnectFailure(standIn.Host, standIn.Port));
-                }
+                return run((ReliableSessionProbe)domain.CreateInstanceAndUnwrap(
+                    typeof(ReliableSessionProbe).Assembly.FullName, typeof(ReliableSessionProbe).FullName));
             }
             finally
             {
@@ -124,11 +116,36 @@ namespace Minotra.CCT.Tests
                 File.Delete(config);
             }
         }
+
+        [Fact]
+        public void InvalidReliableSessionSettingIsTracedAsWarning()
+        {
+            string traceFile = "invalid-" + Guid.NewGuid().ToString("N") + ".log";
+            InOwnDomain("sometimes", traceFile, probe => probe.StartToolkit());
+            Assert.Contains("Warn\tToolkit\tUseReliableSession value \"sometimes\" is invalid", ReadShared(traceFile));
+        }
+
+        [Fact]
+        public void ValidReliableSessionSettingIsRead()
+        {
+            using (StandIn standIn = new StandIn())
+            {
+                // Mono's NetTcpBinding has no reliable session object, so with the setting on the
+                // connect fails there (see the platform notes in the README).
+                string failure = InOwnDomain("True", "reliable-trace.log", probe => probe.ConnectFailure(standIn.Host, standIn.Port));
+                Assert.Equal(typeof(NullReferenceException).Name, failure);
+            }
+        }
     }
 
-    /// <summary>Runs a connect in another application domain.</summary>
+    /// <summary>Starts a toolkit or connects one in another application domain.</summary>
     public class ReliableSessionProbe : MarshalByRefObject
     {
+        public bool StartToolkit()
+        {
+            return new Toolkit() != null;
+        }
+
         public string ConnectFailure(string host, int port)
         {
             Toolkit toolkit = new Toolkit();

@@ -191,6 +191,7 @@ namespace Minotra.CCT.Tests
             using (StandIn standIn = new StandIn())
             {
                 Toolkit first = standIn.NewToolkit();
+                DateTime beforeFirstLogin = DateTime.UtcNow;
                 first.Connect();
                 DateTime firstLogin = DateTime.UtcNow;
                 first.Disconnect();
@@ -203,7 +204,7 @@ namespace Minotra.CCT.Tests
                 Assert.Equal(new Version(9, 0, 0, 0), session.ServerAPIVersion);
                 Assert.NotNull(session.ClientAPIVersion);
                 Assert.InRange(session.ServerTime, DateTime.UtcNow.AddSeconds(-30), DateTime.UtcNow.AddSeconds(30));
-                Assert.InRange(session.LastLoginTime, firstLogin.AddSeconds(-10), firstLogin);
+                Assert.InRange(session.LastLoginTime, beforeFirstLogin, firstLogin);
                 ISessionCapabilities caps = session.GetCapabilities();
                 Assert.True(caps.CanGetServerTime);
                 Assert.True(caps.CanForceDisconnect);

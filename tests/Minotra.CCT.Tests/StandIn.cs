@@ -14,6 +14,13 @@ namespace Minotra.CCT.Tests
     {
         private static int _nextPort = 31000 + (System.Diagnostics.Process.GetCurrentProcess().Id % 500) * 8;
 
+        static StandIn()
+        {
+            // On Mono a toolkit's channel close waits its whole close timeout on a pool thread
+            // (see the README's platform notes); many toolkits in one run need more pool threads.
+            ThreadPool.SetMinThreads(100, 100);
+        }
+
         public StandIn(string host = "localhost", string state = "Active", int port = 0, string data = null)
         {
             Host = host;
