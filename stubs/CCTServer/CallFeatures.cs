@@ -191,10 +191,10 @@ namespace Minotra.CCT.Stubs
             return connection;
         }
 
-        /// <summary>A call reaching a route point queues there.</summary>
+        /// <summary>A call reaching a route point is offered to its controller, or else queues there.</summary>
         private Device Queue(Device routePoint, Device contact, string reason)
         {
-            Device connection = NewConnection(routePoint, contact, "Queued", reason);
+            Device connection = NewConnection(routePoint, contact, routePoint.Controlled ? "Offered" : "Queued", reason);
             connection.Props["CurrentTreatment"] = 0;
             if (!(bool)contact.Props["HasRoutePointConnection"])
             {

@@ -136,18 +136,18 @@ namespace Minotra.CCT.Stubs
 
         private IEnumerable<string> ConnectionCapabilities(Device connection)
         {
+            string[] routing = connection.Specialization == "RoutePoint" && connection.State.CurrentState != "Disconnected"
+                ? new[] { "Route", "Retrieve", "GiveSilence", "GiveBusy", "GiveOverflow", "GiveRingback", "GiveMusic", "GiveRAN", "GiveIVR" } : new string[0];
             switch (connection.State.CurrentState)
             {
                 case "Offered":
-                    return new[] { "Accept", "Reject", "Alert", "Disconnect", "Redirect" };
+                    return routing.Concat(new[] { "Accept", "Reject", "Alert", "Disconnect", "Redirect" });
                 case "Alerting":
-                    return new[] { "Reject", "Disconnect", "Redirect", "Park" };
+                    return routing.Concat(new[] { "Reject", "Disconnect", "Redirect", "Park" });
                 case "Disconnected":
-                    return new string[0];
-                case "Queued":
-                    return new[] { "Route", "Retrieve", "GiveSilence", "GiveBusy", "GiveOverflow", "GiveRingback", "GiveMusic", "GiveRAN", "GiveIVR", "Disconnect" };
+                    return routing;
                 default:
-                    return new[] { "Disconnect", "Park" };
+                    return routing.Concat(new[] { "Disconnect", "Park" });
             }
         }
 

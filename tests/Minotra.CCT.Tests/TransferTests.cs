@@ -135,7 +135,9 @@ namespace Minotra.CCT.Tests
                 ((IRoutePointAddress)session.GetAddress("7000")).Control();
 
                 IContact contact = session.GetAddress("2000").Originate(session.GetTerminal("Phone2000"), "7000");
-                IRoutePointConnection queued = (IRoutePointConnection)events.Connection("7000", ConnectionState.Queued).Connection;
+                IRoutePointConnection queued = (IRoutePointConnection)events.Connection("7000", ConnectionState.Offered).Connection;
+                queued.Accept();
+                events.Connection("7000", ConnectionState.Alerting);
                 StandIn.WaitUntil(() => contact.HasRoutePointConnection);
                 Assert.Equal(Treatment.None, queued.CurrentTreatment);
 
@@ -156,7 +158,9 @@ namespace Minotra.CCT.Tests
                 Assert.True(contact.HasRoutePointConnection);
 
                 session.GetAddress("2000").Originate(session.GetTerminal("Phone2000"), "7000");
-                IRoutePointConnection second = (IRoutePointConnection)events.Connection("7000", ConnectionState.Queued).Connection;
+                IRoutePointConnection second = (IRoutePointConnection)events.Connection("7000", ConnectionState.Offered).Connection;
+                second.Alert();
+                events.Connection("7000", ConnectionState.Alerting);
                 second.Retrieve((IAgentAddress)session.GetAddress("5002"));
                 events.Connection("5002", ConnectionState.Alerting);
                 Assert.Throws<ArgumentNullException>(() => second.Route(null));
