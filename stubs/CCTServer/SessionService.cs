@@ -340,24 +340,35 @@ namespace Minotra.CCT.Stubs
         {
             Session session = Current;
             Device device = Resource(id);
-            lock (Model.SyncRoot)
-                return Model.Describe(session, Model.GetProperty(session, device, propertyName));
+            return Typed(propertyName, () => Model.Describe(session, Model.GetProperty(session, device, propertyName)));
         }
 
         public void SetPropertyValue(Guid id, string propertyName, object value)
         {
             Session session = Current;
             Device device = Resource(id);
-            lock (Model.SyncRoot)
-                Model.SetProperty(session, device, propertyName, value);
+            Typed(propertyName, () => { Model.SetProperty(session, device, propertyName, value); return true; });
         }
 
         public object CallMethod(Guid id, string methodName, params object[] args)
         {
             Session session = Current;
             Device device = Resource(id);
-            lock (Model.SyncRoot)
-                return Model.Describe(session, Model.Call(session, device, methodName, args));
+            return Typed(methodName, () => Model.Describe(session, Model.Call(session, device, methodName, args)));
+        }
+
+        /// <summary>Runs an operation on the model; arguments of the wrong form come back as a typed fault.</summary>
+        private T Typed<T>(string operation, Func<T> run)
+        {
+            try
+            {
+                lock (Model.SyncRoot)
+                    return run();
+            }
+            catch (Exception ex) when (ex is InvalidCastException || ex is IndexOutOfRangeException)
+            {
+                throw Faults.OperationFailure(operation, Faults.InvalidParameter, "The arguments do not fit " + operation + ".");
+            }
         }
     }
 }
