@@ -90,8 +90,6 @@ namespace Minotra.CCT.Stubs
             if (Connections(contact).Count() < 2)
                 throw Faults.InvalidState(termConn, "There is no other party to transfer.");
             Reach(contact, destination, "TransferComplete");
-            if (Connections(contact).Count(c => c.IsLocal) == 1)
-                Signal(contact, null, "ContactLeavingScope");
             EndConnection(termConn.Connection, "TransferComplete");
         }
 
@@ -111,8 +109,7 @@ namespace Minotra.CCT.Stubs
         private void SetConsult(Device termConn, string property, Device consult)
         {
             termConn.Props[property] = consult == null ? null : consult.Description;
-            termConn.Capabilities.Clear();
-            termConn.Capabilities.AddRange(TermConnCapabilities(termConn));
+            RefreshCapabilities(termConn);
             SendProperty(termConn, termConn.Terminal, property, termConn.Props[property]);
         }
 

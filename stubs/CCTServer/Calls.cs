@@ -64,6 +64,11 @@ namespace Minotra.CCT.Stubs
             return contact;
         }
 
+        private Device LocalAddress(string name)
+        {
+            return _devices.FirstOrDefault(d => d.Type == "Address" && d.IsLocal && d.Name == name);
+        }
+
         /// <summary>The foreign address of a remote party: no session has any permission on it.</summary>
         private Device RemoteAddress(string number)
         {
@@ -112,8 +117,7 @@ namespace Minotra.CCT.Stubs
         private void SetState(Device device, string state, string reason, bool ends = false)
         {
             device.State = new CCTResourceState(state, device.State.CurrentState, reason) { IsTerminationState = ends };
-            device.Capabilities.Clear();
-            device.Capabilities.AddRange(device.Type == "Connection" ? ConnectionCapabilities(device) : TermConnCapabilities(device));
+            RefreshCapabilities(device);
             if (device.Type == "Connection")
             {
                 Device sender = device.IsLocal ? device.Address : Connections(device.Contact).Select(c => c.Address).FirstOrDefault(a => a.IsLocal);
@@ -132,6 +136,13 @@ namespace Minotra.CCT.Stubs
                 if (agent != null && ((string)(agent.Props.ContainsKey("DetailedState") ? agent.Props["DetailedState"] : "")).EndsWith("Pending", StringComparison.Ordinal))
                     SendReadyStatus(agent);
             }
+        }
+
+        /// <summary>A connection's or terminal connection's capabilities follow its state.</summary>
+        private void RefreshCapabilities(Device device)
+        {
+            device.Capabilities.Clear();
+            device.Capabilities.AddRange(device.Type == "Connection" ? ConnectionCapabilities(device) : TermConnCapabilities(device));
         }
 
         private IEnumerable<string> ConnectionCapabilities(Device connection)
@@ -219,7 +230,7 @@ namespace Minotra.CCT.Stubs
         /// <summary>Adds a party to a call: a configured address rings, any other number is a remote party.</summary>
         private Device Reach(Device contact, string destination, string reason)
         {
-            Device address = _devices.FirstOrDefault(d => d.Type == "Address" && d.IsLocal && d.Name == destination);
+            Device address = LocalAddress(destination);
             if (address == null)
                 return NewConnection(RemoteAddress(destination), contact, "Alerting", reason);
             if (address.Specialization == "RoutePoint")
@@ -259,24 +270,22 @@ namespace Minotra.CCT.Stubs
                 Release(contact, reason);
                 return;
             }
-            bool leavesScope = connection.IsLocal && Connections(contact).Count(c => c.IsLocal) == 1;
-            if (leavesScope)
-                Signal(contact, null, "ContactLeavingScope");
             EndConnection(connection, reason);
         }
 
+        /// <summary>Ends a connection; a contact whose last local connection this is leaves scope first.</summary>
         private void EndConnection(Device connection, string reason)
         {
+            if (connection.IsLocal && Connections(connection.Contact).Count(c => c.IsLocal) == 1)
+                Signal(connection.Contact, null, "ContactLeavingScope");
             foreach (Device termConn in TermConns(connection))
                 SetState(termConn, "Dropped", reason, true);
             SetState(connection, "Disconnected", reason, true);
         }
 
-        /// <summary>Ends a whole call: the contact leaves scope first, then its legs end.</summary>
+        /// <summary>Ends a whole call: the remote legs first, while a local address can still report them.</summary>
         private void Release(Device contact, string reason)
         {
-            if (InScope(contact))
-                Signal(contact, null, "ContactLeavingScope");
             foreach (Device connection in Connections(contact).OrderBy(c => c.IsLocal ? 1 : 0))
                 EndConnection(connection, reason);
             Remove(contact);
@@ -287,20 +296,10 @@ namespace Minotra.CCT.Stubs
         {
             CheckDestination(destination, connection.Address, operation);
             Device contact = connection.Contact;
-            Device moved;
-            Device address = _devices.FirstOrDefault(d => d.Type == "Address" && d.IsLocal && d.Name == destination);
-            if (state == "Alerting")
-            {
-                moved = Reach(contact, destination, reason);
-            }
-            else
-            {
-                moved = NewConnection(address ?? RemoteAddress(destination), contact, state, reason);
-            }
+            Device moved = state == "Alerting" ? Reach(contact, destination, reason)
+                : NewConnection(LocalAddress(destination) ?? RemoteAddress(destination), contact, state, reason);
             contact.Props["LastRedirectedAddress"] = connection.Address.Name;
             SendContactProperty(contact, "LastRedirectedAddress", connection.Address.Name);
-            if (connection.IsLocal && Connections(contact).Count(c => c.IsLocal) == 1)
-                Signal(contact, null, "ContactLeavingScope");
             EndConnection(connection, reason);
             return moved;
         }
@@ -428,7 +427,7 @@ namespace Minotra.CCT.Stubs
         private void CallSupervisor(Device terminal, Device address, string reason, string operation)
         {
             Device agent = terminal.Agent;
-            Device supervisor = agent == null ? null : _devices.FirstOrDefault(d => d.Type == "User" && d.Name == agent.SupervisorName);
+            Device supervisor = agent == null ? null : SupervisorOf(agent);
             if (supervisor == null || supervisor.Terminals.Count == 0)
                 throw Faults.OperationFailure(operation, 28, "No supervised agent is logged in on " + terminal.Name + ".");
             Originate(address, terminal, supervisor.Terminals[0].Address.Name, null, reason, operation);

@@ -78,7 +78,7 @@ namespace Minotra.CCT.Stubs
                 case "User/FullName":
                     return device.LastName + ", " + device.FirstName;
                 case "User/Supervisor":
-                    Device supervisor = _devices.FirstOrDefault(d => d.Type == "User" && d.Name == device.SupervisorName);
+                    Device supervisor = SupervisorOf(device);
                     return supervisor == null ? null : supervisor.Description;
                 case "User/Notification":
                     return device.Notification;
@@ -110,6 +110,11 @@ namespace Minotra.CCT.Stubs
                 }
             }
             throw Faults.MethodNotFound(name);
+        }
+
+        private Device SupervisorOf(Device agent)
+        {
+            return _devices.FirstOrDefault(d => d.Type == "User" && d.Name == agent.SupervisorName);
         }
 
         /// <summary>The agent user behind a user or an agent terminal (the one logged in there).</summary>
