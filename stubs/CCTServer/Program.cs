@@ -30,8 +30,11 @@ namespace Minotra.CCT.Stubs
             CCTServer server = new CCTServer(host, port, state, SwitchModel.Load(data));
             server.Log = Console.Out;
             server.Start();
+            ManualResetEvent stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
             Console.WriteLine("CCT server stand-in listening on {0} ({1}); Ctrl+C stops it.", server.Uri, state);
-            Thread.Sleep(Timeout.Infinite);
+            stop.WaitOne();
+            server.Stop();
             return 0;
         }
     }

@@ -567,6 +567,11 @@ namespace Minotra.CCT.ProxyLayer
                 // below as a failed heartbeat, without the exception.
                 HandleCommunicationException(sessionNumber, ex);
             }
+            catch (TimeoutException ex)
+            {
+                // A channel that does not fault when its server goes away (Mono) shows it only here.
+                HandleTimeoutException(sessionNumber, ex);
+            }
             catch (Exception ex)
             {
                 thrownException = ex;
