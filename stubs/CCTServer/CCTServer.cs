@@ -51,7 +51,8 @@ namespace Minotra.CCT.Stubs
 
         public void Start()
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport, false);
+            CustomBinding binding = new CustomBinding(new NetTcpBinding(SecurityMode.Transport, false));
+            binding.Elements.Insert(binding.Elements.Count - 1, new SerializedSendBindingElement());
             ServiceHost host = new ServiceHost(new SessionService(this), Uri);
             ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(ICCTSession), binding, "");
             // Mono hands no operation's KnownTypes to its serializer: pass them explicitly.

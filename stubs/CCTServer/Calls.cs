@@ -69,6 +69,12 @@ namespace Minotra.CCT.Stubs
             return _devices.FirstOrDefault(d => d.Type == "Address" && d.IsLocal && d.Name == name);
         }
 
+        /// <summary>The local addresses holding a contact, which report its remote legs and properties.</summary>
+        private IEnumerable<Device> LocalAddresses(Device contact)
+        {
+            return Connections(contact).Select(c => c.Address).Where(a => a.IsLocal).ToList();
+        }
+
         /// <summary>The foreign address of a remote party: no session has any permission on it.</summary>
         private Device RemoteAddress(string number)
         {
@@ -120,13 +126,12 @@ namespace Minotra.CCT.Stubs
             RefreshCapabilities(device);
             if (device.Type == "Connection")
             {
-                Device sender = device.IsLocal ? device.Address : Connections(device.Contact).Select(c => c.Address).FirstOrDefault(a => a.IsLocal);
-                if (sender != null)
-                    SendState(device, sender, device.Address, device.Contact);
+                IEnumerable<Device> senders = device.IsLocal ? new[] { device.Address } : LocalAddresses(device.Contact);
+                SendState(device, senders, device.Address, device.Contact);
             }
             else
             {
-                SendState(device, device.Terminal, device.Terminal, device.Connection, device.Connection.Address, device.Connection.Contact);
+                SendState(device, new[] { device.Terminal }, device.Terminal, device.Connection, device.Connection.Address, device.Connection.Contact);
             }
             if (ends)
             {
@@ -190,15 +195,16 @@ namespace Minotra.CCT.Stubs
         private void Signal(Device resource, Device sender, string signal)
         {
             foreach (Session session in Sessions)
-                session.SendEvent(sender == null ? session.ID : sender.ID, new CCTEvent(resource.Description, resource.CapabilitiesContract, signal));
+            {
+                if (sender == null || Hears(session, sender))
+                    session.SendEvent(sender == null ? session.ID : sender.ID, new CCTEvent(resource.Description, resource.CapabilitiesContract, signal));
+            }
         }
 
         /// <summary>A contact property change, sent from a local address holding the contact.</summary>
         private void SendContactProperty(Device contact, string property, object value)
         {
-            Device sender = Connections(contact).Select(c => c.Address).FirstOrDefault(a => a.IsLocal);
-            if (sender != null)
-                SendProperty(contact, sender, property, value);
+            SendProperty(contact, LocalAddresses(contact), property, value);
         }
 
         //---------------------------------------------------------------

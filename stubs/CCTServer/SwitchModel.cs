@@ -376,16 +376,29 @@ namespace Minotra.CCT.Stubs
         //---------------------------------------------------------------
         // Events
         //---------------------------------------------------------------
-        /// <summary>Sends an event to every session (each session numbers it in its own sequence).</summary>
-        internal void Broadcast(Guid sender, Func<CCTEvent> createEvent)
+        /// <summary>A session hears a device's events only with Listen permission on it.</summary>
+        internal bool Hears(Session session, Device sender)
         {
-            foreach (Session session in Sessions)
-                session.SendEvent(sender, createEvent());
+            return (Permissions(session, sender) & CCTResourcePermissions.Listen) != CCTResourcePermissions.None;
         }
 
-        internal void SendState(Device device, Device sender, params Device[] related)
+        /// <summary>
+        /// Sends an event to every session that hears one of the senders, from the first one it hears
+        /// (each session numbers it in its own sequence).
+        /// </summary>
+        internal void Broadcast(IEnumerable<Device> senders, Func<CCTEvent> createEvent)
         {
-            Broadcast(sender.ID, () =>
+            foreach (Session session in Sessions)
+            {
+                Device sender = senders.FirstOrDefault(s => Hears(session, s));
+                if (sender != null)
+                    session.SendEvent(sender.ID, createEvent());
+            }
+        }
+
+        internal void SendState(Device device, IEnumerable<Device> senders, params Device[] related)
+        {
+            Broadcast(senders, () =>
             {
                 CCTEvent evt = new CCTEvent(device.Description, device.CapabilitiesContract, device.State);
                 foreach (Device r in related)
@@ -396,7 +409,12 @@ namespace Minotra.CCT.Stubs
 
         internal void SendProperty(Device device, Device sender, string property, object value)
         {
-            Broadcast(sender.ID, () => new CCTEvent(device.Description, property, device.CapabilitiesContract, value, null));
+            SendProperty(device, new[] { sender }, property, value);
+        }
+
+        internal void SendProperty(Device device, IEnumerable<Device> senders, string property, object value)
+        {
+            Broadcast(senders, () => new CCTEvent(device.Description, property, device.CapabilitiesContract, value, null));
         }
 
         //---------------------------------------------------------------
