@@ -50,7 +50,8 @@ namespace Minotra.CCT.Stubs
                     result = Monitor(device, Get((Guid)args[0]), Get((Guid)args[1]), agentLeg, name).Description;
                     return true;
                 case "Connection/Route":
-                    Device routePoint = RoutePointConnection(device, name);
+                    Device routePoint = ControlledRoutePoint(device, name);
+                    CheckDestination((string)args[0], routePoint.Address, name);
                     Device routed = Reach(routePoint.Contact, (string)args[0], "Route");
                     EndRoutePoint(routePoint, "Route");
                     result = routed.Description;
@@ -67,7 +68,7 @@ namespace Minotra.CCT.Stubs
             }
             if (device.Type == "Connection" && name.StartsWith("Give", StringComparison.Ordinal))
             {
-                result = GiveTreatment(RoutePointConnection(device, name), name.Substring(4), args).Description;
+                result = GiveTreatment(ControlledRoutePoint(device, name), name.Substring(4), args).Description;
                 return true;
             }
             return false;
@@ -116,8 +117,8 @@ namespace Minotra.CCT.Stubs
         private Device Consultation(Device termConn, object[] args, string property, string operation)
         {
             CCTResourceDescription named = termConn.Props[property] as CCTResourceDescription;
-            Device consult = args.Length > 0 ? Get((Guid)args[0]) : named == null ? null : Get(named.ID);
-            if (consult == null || consult.Type != "Contact")
+            Device consult = named == null ? null : Get(named.ID);
+            if (consult == null || (args.Length > 0 && (Guid)args[0] != consult.ID))
                 throw Faults.InvalidState(termConn, "There is no consultation to complete.");
             return consult;
         }
@@ -142,7 +143,12 @@ namespace Minotra.CCT.Stubs
             foreach (Device far in Connections(other).Where(c => c.Address != termConn.Connection.Address))
                 MoveParty(far, contact, reason);
             Release(other, reason);
-            SetConsult(termConn, "ConferenceConsultContact", null);
+            foreach (string property in new[] { "ConsultContact", "TransferConsultContact", "ConferenceConsultContact" })
+            {
+                CCTResourceDescription named = termConn.Props[property] as CCTResourceDescription;
+                if (named != null && named.ID == other.ID)
+                    SetConsult(termConn, property, null);
+            }
             if (termConn.State.CurrentState == "Held")
                 SetState(termConn, "Active", reason);
             return contact;
@@ -185,6 +191,14 @@ namespace Minotra.CCT.Stubs
         {
             if (connection.Specialization != "RoutePoint")
                 throw Faults.OperationFailure(operation, Faults.InvalidRequest, "Only a route point connection can do that.");
+            return connection;
+        }
+
+        /// <summary>A route point connection may be routed or given treatments only while its route point is controlled.</summary>
+        private Device ControlledRoutePoint(Device connection, string operation)
+        {
+            if (!RoutePointConnection(connection, operation).Address.Controlled)
+                throw Faults.OperationFailure(operation, Faults.InvalidRequest, "The route point " + connection.Address.Name + " is not under control.");
             return connection;
         }
 

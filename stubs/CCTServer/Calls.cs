@@ -225,7 +225,7 @@ namespace Minotra.CCT.Stubs
             if (contactType != null && !terminal.ContactTypes.Contains(contactType))
                 throw Faults.OperationFailure(operation, 33, "The terminal does not handle " + contactType + " contacts.");
             CheckDestination(destination, address, operation);
-            Device contact = NewContact(address.Name, terminal.Name, destination, contactType);
+            Device contact = NewContact(address.Name, terminal.Name, destination, contactType ?? terminal.ContactTypes.FirstOrDefault());
             Device origin = NewConnection(address, contact, "Initiated", reason);
             NewTermConn(terminal, origin, "Active", reason);
             SetState(origin, "Established", reason);
@@ -362,7 +362,7 @@ namespace Minotra.CCT.Stubs
                     return true;
                 case "Terminal/Pickup":
                     Device source = Get((Guid)args[0]);
-                    Device ringing = source == null ? null : source.Type == "TermConn" ? source.Connection : RingingOn(new[] { source });
+                    Device ringing = source == null ? null : source.Type == "TermConn" ? (source.State.CurrentState == "Ringing" ? source.Connection : null) : RingingOn(new[] { source });
                     result = Pickup(device, ringing, Get((Guid)args[args.Length - 1]), name).Description;
                     return true;
                 case "Terminal/PickupFromGroup":

@@ -96,17 +96,18 @@ namespace Minotra.CCT.Stubs
             object value;
             if (TryGetCallProperty(device, name, out value))
                 return value;
+            // An agent terminal nobody is logged in on is not ready.
             Device agent = AgentOf(device);
-            if (agent != null)
+            if (agent != null || (device.Type == "Terminal" && device.IsAgent))
             {
                 switch (name)
                 {
                     case "ReadyStatus":
-                        return ReadyStatus(agent);
+                        return agent == null ? new CCTReadyStatus(false, null, "NotReady") : ReadyStatus(agent);
                     case "IsReady":
-                        return agent.Ready;
+                        return agent != null && agent.Ready;
                     case "NotReadyReasonCode":
-                        return agent.Ready ? null : agent.ReasonCode;
+                        return agent == null || agent.Ready ? null : agent.ReasonCode;
                 }
             }
             throw Faults.MethodNotFound(name);
@@ -265,14 +266,17 @@ namespace Minotra.CCT.Stubs
             if (!agent.LoggedIn)
                 throw Faults.InvalidState(agent, "The agent " + agent.Name + " is not logged in.");
             Device terminal = agent.LoginTerminal;
+            bool offsite = agent.OffsiteStatus != null;
             agent.LoggedIn = false;
             agent.Ready = false;
             agent.ReasonCode = null;
-            agent.LoginTerminal = null;
             agent.OffsiteStatus = null;
-            terminal.Agent = null;
             SendProperty(agent, agent, "LoggedIn", false);
-            SendProperty(agent, agent, "ReadyStatus", ReadyStatus(agent));
+            SendReadyStatus(agent);
+            if (offsite)
+                SendProperty(agent, agent, "OffsiteStatus", GetProperty(null, agent, "OffsiteStatus"));
+            agent.LoginTerminal = null;
+            terminal.Agent = null;
             SendProperty(terminal, terminal, "AgentLoggedOut", agent.LoginID);
         }
 

@@ -105,7 +105,7 @@ namespace Minotra.CCT.Stubs
         private static readonly string[] TerminalCapabilities = { "Originate", "Transfer", "Conference", "Consult", "DoNotDisturb", "Forward", "Pickup", "PickupFromGroup" };
         private static readonly string[] MonitoringCapabilities = { "BargeIn", "Observe", "Whisper", "NonSkillsetBargeIn", "NonSkillsetObserve" };
         private static readonly string[] AgentTerminalCapabilities = { "Login", "Logout", "SetReadyStatus", "GetReadyStatus", "SetNotReadyReason", "GetNotReadyReason", "CallSupervisor" };
-        private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "GetSupervisor", "SetOffsiteServer", "GetOffsiteStatus", "LoginOffsite", "RecoverOffsite" };
+        private static readonly string[] AgentCapabilities = { "Login", "Logout", "GetReadyStatus", "SetReadyStatus", "GetNotReadyReason", "SetNotReadyReason", "SetACWCode", "SetStaticVoiceTerminal", "Retrieve", "GetSupervisor", "SetOffsiteServer", "GetOffsiteStatus", "LoginOffsite", "RecoverOffsite" };
 
         private readonly object _lock = new object();
         private readonly List<Device> _devices = new List<Device>();
