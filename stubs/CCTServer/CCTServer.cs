@@ -152,7 +152,7 @@ namespace Minotra.CCT.Stubs
                 writer.WriteStartElement("f", "Fault", SoapNamespace);
                 writer.WriteStartElement("f", "Code", SoapNamespace);
                 writer.WriteStartElement("f", "Value", SoapNamespace);
-                                writer.WriteString("f:Sender");
+                writer.WriteString("f:Sender");
                 writer.WriteEndElement();
                 writer.WriteEndElement();
                 writer.WriteStartElement("f", "Reason", SoapNamespace);

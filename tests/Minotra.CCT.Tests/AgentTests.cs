@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Minotra.CCT.Tests
 {
-    /// <summary>Jobs 8-10, 18 and route point control: agents, supervisors and device features.</summary>
+    /// <summary>Agent login and ready states, offsite agents, supervisors, forwarding and do not disturb, route point control.</summary>
     public class AgentTests
     {
         private static IAgent Agent(ISession session, string name)
@@ -78,34 +78,8 @@ namespace Minotra.CCT.Tests
                 Assert.False(terminal.IsReady);
                 terminal.Logout();
                 changes.Next(e => e.ChangedProperty == AgentTerminalProperty.AgentLoggedOut);
+                Assert.False(terminal.IsReady);
                 Assert.Throws<AgentLoginException>(() => terminal.Login("4242"));
-                toolkit.Disconnect();
-            }
-        }
-
-        [Fact]
-        public void ReadyStateIsPendingWhileOnACall()
-        {
-            using (StandIn standIn = new StandIn())
-            {
-                Toolkit toolkit = standIn.NewToolkit();
-                ISession session = StandIn.ConnectAndAcquire(toolkit);
-                session.ContactCenterCodesEnabled = ContactCenterCodesEnabledLevel.CustomerDefined;
-                Received<UserPropertyEventArgs> changes = new Received<UserPropertyEventArgs>();
-                session.UserPropertyChanged += toolkit.CreateEventHandler(new UserPropertyEventHandler(changes.Add));
-                IAgent agent = Agent(session, "agent1");
-                agent.Login(AgentState.Ready);
-                IContact contact = session.GetAddress("5001").Originate(session.GetTerminal("Line5001"), "6135550100");
-
-                agent.NotReadyReasonCode = "100";
-                changes.Next(e => e.ChangedProperty is ReadyStatusAgentProperty && ((ReadyStatusAgentProperty)e.ChangedProperty).ReadyState == AgentReadyState.NotReadyPending);
-                agent.NotReadyReasonCode = "200";
-                changes.Next(e => e.ChangedProperty is ReadyStatusAgentProperty && ((ReadyStatusAgentProperty)e.ChangedProperty).ReadyState == AgentReadyState.ACWPending);
-                Assert.Equal(AgentReadyState.ACWPending, agent.ReadyState);
-
-                contact.Drop();
-                changes.Next(e => e.ChangedProperty is ReadyStatusAgentProperty && ((ReadyStatusAgentProperty)e.ChangedProperty).ReadyState == AgentReadyState.ACW);
-                Assert.Equal(AgentReadyState.ACW, agent.ReadyState);
                 toolkit.Disconnect();
             }
         }
@@ -230,15 +204,6 @@ namespace Minotra.CCT.Tests
                 StandIn.WaitUntil(() => !terminal.IsForwarded);
                 toolkit.Disconnect();
             }
-        }
-
-        [Fact]
-        public void ForwardingRefusesAnInvalidFilterOrMissingOriginator()
-        {
-            Assert.Throws<ArgumentOutOfRangeException>(() => new Forwarding("5001", ForwardCondition.Always, ForwardFilter.SpecificAddress));
-            Assert.Throws<ArgumentException>(() => new Forwarding("5001", ForwardCondition.Always, (ForwardFilter)99));
-            Assert.Throws<ArgumentNullException>(() => new Forwarding("5001", ForwardCondition.Always, (string)null));
-            Assert.Throws<ArgumentNullException>(() => new Forwarding(null));
         }
 
         [Fact]

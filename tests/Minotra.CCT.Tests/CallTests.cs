@@ -34,7 +34,7 @@ namespace Minotra.CCT.Tests
         }
     }
 
-    /// <summary>Jobs 11, 12, 14 and 16: making, controlling and picking up calls, contact data.</summary>
+    /// <summary>Making, controlling and picking up calls; contact data.</summary>
     public class CallTests
     {
         [Fact]
@@ -51,7 +51,7 @@ namespace Minotra.CCT.Tests
                 IContact contact = address.Originate(terminal, "2000");
 
                 Assert.Same(contact, events.Scope.Next(e => e.EnteringScope).Contact);
-                Assert.Equal(ConnectionState.Initiated, events.Connection("5001", ConnectionState.Initiated).NewState);
+                Assert.Same(contact, events.Connection("5001", ConnectionState.Initiated).Contact);
                 events.TermConn("Line5001", TerminalConnectionState.Active);
                 events.Connection("5001", ConnectionState.Established);
                 events.Connection("2000", ConnectionState.Alerting);
@@ -65,7 +65,7 @@ namespace Minotra.CCT.Tests
 
                 IContact second = session.GetTerminal("Phone2000").Originate(session.GetAddress("2000"), "6135550100", "Voice");
                 Assert.Equal(new[] { "Voice" }, second.ContactTypes);
-                Assert.True(events.Connections.Next(e => e.Contact == second && e.IsRemote).IsRemote);
+                events.Connections.Next(e => e.Contact == second && e.IsRemote);
                 Assert.Throws<InvalidContactTypeException>(() => terminal.Originate(address, "2000", "Fax"));
                 toolkit.Disconnect();
             }
@@ -84,7 +84,7 @@ namespace Minotra.CCT.Tests
 
                 ringing.Answer();
                 events.TermConn("Phone2000", TerminalConnectionState.Active);
-                Assert.Equal(ConnectionState.Established, events.Connection("2000", ConnectionState.Established).NewState);
+                Assert.Equal(ConnectionState.Alerting, events.Connection("2000", ConnectionState.Established).PreviousState);
                 ringing.Hold();
                 Assert.Equal(TerminalConnectionState.Active, events.TermConn("Phone2000", TerminalConnectionState.Held).PreviousState);
                 Assert.Throws<InvalidTerminalConnectionStateException>(() => ringing.Hold());

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Minotra.CCT.Tests
 {
-    /// <summary>Jobs 21-23: tracing to rotating files, masking, the configuration section (App.config).</summary>
+    /// <summary>Tracing to rotating files, masking sensitive values, the configuration section (App.config).</summary>
     public class DiagnosticsTests
     {
         private static string ReadShared(string path)

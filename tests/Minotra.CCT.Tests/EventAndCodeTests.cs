@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Minotra.CCT.Tests
 {
-    /// <summary>Jobs 19 and 20: event delivery and contact-center codes.</summary>
+    /// <summary>Event delivery and contact-center codes.</summary>
     public class EventAndCodeTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Minotra.CCT.Tests
 {
-    /// <summary>Jobs 1-7 and 24: connecting, links, session resources and information.</summary>
+    /// <summary>Connecting and disconnecting, links and alternates, credentials, session resources and information.</summary>
     public class SessionTests
     {
         [Fact]
@@ -39,7 +39,7 @@ namespace Minotra.CCT.Tests
             toolkit.Port = 9;
             Received<LinkStateEventArgs> links = new Received<LinkStateEventArgs>();
             toolkit.LinkStateChanged += (sender, e) => links.Add(e);
-            Assert.ThrowsAny<Exception>(() => toolkit.Connect());
+            Assert.Equal(Error.ServerCommunicationFailure, Assert.Throws<OperationFailureException>(() => toolkit.Connect()).Error);
             LinkStateEventArgs failed = links.Next(e => e.State.Code == LinkStateCode.ConnectionFailed);
             Assert.Equal(LinkStateReason.Unreachable, failed.FailureInfo.Reason);
             Assert.Equal(LinkStateReason.Unreachable, toolkit.GetLinkConnectionFailure(LinkDesignator.Primary).Reason);
@@ -52,7 +52,8 @@ namespace Minotra.CCT.Tests
             using (StandIn standIn = new StandIn(state: "Standby"))
             {
                 Toolkit toolkit = standIn.NewToolkit();
-                Exception error = Assert.ThrowsAny<Exception>(() => toolkit.Connect());
+                OperationFailureException error = Assert.Throws<OperationFailureException>(() => toolkit.Connect());
+                Assert.Equal(Error.ServerCommunicationFailure, error.Error);
                 Assert.Contains("standby", error.Message, StringComparison.OrdinalIgnoreCase);
                 Assert.Equal(ToolkitState.Disconnected, toolkit.State);
             }
@@ -69,7 +70,7 @@ namespace Minotra.CCT.Tests
                 using (StandIn standIn = new StandIn(data: data))
                 {
                     Toolkit toolkit = standIn.NewToolkit();
-                    Assert.ThrowsAny<Exception>(() => toolkit.Connect());
+                    Assert.Equal(Error.ApplicationNotEnabled, Assert.Throws<OperationFailureException>(() => toolkit.Connect()).Error);
                     Assert.Equal(LinkStateReason.UnauthorizedApplication, toolkit.GetLinkConnectionFailure(LinkDesignator.Primary).Reason);
                 }
             }
@@ -135,13 +136,16 @@ namespace Minotra.CCT.Tests
                 Toolkit toolkit = standIn.NewToolkit();
                 Received<SessionDisconnectedEventArgs> disconnected = new Received<SessionDisconnectedEventArgs>();
                 toolkit.SessionDisconnected += disconnected.Add;
-                toolkit.Connect();
+                Guid first = toolkit.Connect().ID;
 
                 toolkit.Disconnect();
 
                 Assert.Equal(DisconnectCause.ApplicationInitiated, disconnected.Next().Cause);
                 Assert.Equal(ToolkitState.Disconnected, toolkit.State);
                 Assert.Throws<InvalidOperationException>(() => toolkit.Disconnect());
+                Assert.NotEqual(first, toolkit.Connect().ID);
+                Assert.Equal(ToolkitState.Connected, toolkit.State);
+                toolkit.Disconnect();
             }
         }
 
@@ -264,6 +268,7 @@ namespace Minotra.CCT.Tests
                 Assert.Equal("Archer, Ann", agent.FullName);
                 Assert.Equal(ResourceState.InService, agent.State);
                 Assert.True(agent.GetCapabilities().CanLogin);
+                Assert.True(agent.GetCapabilities().CanRetrieve);
                 toolkit.Disconnect();
             }
         }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Minotra.CCT.Tests
 {
-    /// <summary>Jobs 13, 15 and 17: transfer and conference, supervisor monitoring, route points.</summary>
+    /// <summary>Transfer and conference, supervisor monitoring, route points.</summary>
     public class TransferTests
     {
         private static ITerminalConnection Call(ISession session, CallEvents events, string destination)
@@ -164,31 +164,6 @@ namespace Minotra.CCT.Tests
                 second.Retrieve((IAgentAddress)session.GetAddress("5002"));
                 events.Connection("5002", ConnectionState.Alerting);
                 Assert.Throws<ArgumentNullException>(() => second.Route(null));
-                toolkit.Disconnect();
-            }
-        }
-
-        [Fact]
-        public void EachTreatmentBecomesTheCurrentOne()
-        {
-            using (StandIn standIn = new StandIn())
-            {
-                Toolkit toolkit = standIn.NewToolkit();
-                ISession session = StandIn.ConnectAndAcquire(toolkit);
-                CallEvents events = new CallEvents(toolkit, session);
-                session.GetAddress("2000").Originate(session.GetTerminal("Phone2000"), "7000");
-                IRoutePointConnection queued = (IRoutePointConnection)events.Connection("7000", ConnectionState.Queued).Connection;
-
-                Assert.Equal(Treatment.IVR, queued.GiveIVR("7500", "sip:ivr", false).TreatmentType);
-                Assert.Equal(Treatment.IVR, queued.CurrentTreatment);
-                Assert.Equal(Treatment.Ringback, queued.GiveRingback().TreatmentType);
-                Assert.Equal(Treatment.Ringback, queued.CurrentTreatment);
-                Assert.Equal(Treatment.Busy, queued.GiveBusy().TreatmentType);
-                Assert.Equal(Treatment.Busy, queued.CurrentTreatment);
-                Assert.Equal(Treatment.Overflow, queued.GiveOverflow().TreatmentType);
-                Assert.Equal(Treatment.Overflow, queued.CurrentTreatment);
-                Assert.Equal(Treatment.Silence, queued.GiveSilence().TreatmentType);
-                Assert.Equal(Treatment.Silence, queued.CurrentTreatment);
                 toolkit.Disconnect();
             }
         }

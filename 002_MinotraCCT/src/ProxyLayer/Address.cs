@@ -107,7 +107,7 @@ namespace Minotra.CCT.ProxyLayer
 			// caches are still reset.
 			if (Session.ResourcesAcquired)
 			{
-				// Going up to Audit from a lower permission with no state change is reported as a
+				// Going up to Monitor from a lower permission with no state change is reported as a
 				// capabilities change rather than a state change.
 				if (permissionsChanged && (newPerms == CCTResourcePermissions.Monitor) && (oldPerms < CCTResourcePermissions.Monitor))
 					return new AddressPropertyEventArgs(this, AddressProperty.Capabilities, caps);

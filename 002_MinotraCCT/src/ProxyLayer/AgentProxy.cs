@@ -457,11 +457,11 @@ namespace Minotra.CCT.ProxyLayer
 
             CodeManager cm = this.Session.CodeManager;
             // There is no prediction for becoming ready, so that path yields Unknown and
-            // ReadyState reports Available.
+            // ReadyState reports Ready.
             if (!newReady && (oldState != AgentReadyState.Unknown) && (cm != null))
             {
                 // A pending previous state stays pending in the predicted state. For example,
-                // NotReadyPending plus an ACW code gives ACWPending, not WorkingAfterCallWork.
+                // NotReadyPending plus an ACW code gives ACWPending, not ACW.
                 bool pendingState = (oldState == AgentReadyState.ACWPending) ||
                     (oldState == AgentReadyState.NotReadyPending);
 
@@ -685,7 +685,7 @@ namespace Minotra.CCT.ProxyLayer
                 //
                 if (proxy != null)
                 {
-                    // Read and WriteOne are granted on the returned proxy before it is handed out,
+                    // Examine and Identify are granted on the returned proxy before it is handed out,
                     // and only when it is non-null.
                     proxy.AddPermissions(CCTResourcePermissions.Examine | CCTResourcePermissions.Identify);
                 }

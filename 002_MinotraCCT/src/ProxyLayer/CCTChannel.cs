@@ -923,10 +923,6 @@ namespace Minotra.CCT.ProxyLayer
                     tcpBinding, address);
                 Trace("Service Address: {0}  {1}", address.Uri, _toolkit.UseReliableSession ? " [ReliableSession]" : "");
 
-                Trace("Creating CCT service channel factory...");
-                // This object is the callback instance, so all duplex callbacks such as OnEvent
-                // and SessionSetupComplete arrive on it. ConcurrencyMode.Multiple lets them run in
-                // parallel.
                 // Mono hands no operation's KnownTypes to its serializer, so every object-typed
                 // value and every _State event would fail to deserialize: give each operation a
                 // serializer behavior that passes them. Mono also leaves the factory's Credentials
@@ -937,6 +933,10 @@ namespace Minotra.CCT.ProxyLayer
                     operation.Behaviors.Add(new KnownTypesSerializerBehavior(operation));
                 }
                 endpoint.Behaviors.Add(new ClientCredentials());
+                Trace("Creating CCT service channel factory...");
+                // This object is the callback instance, so all duplex callbacks such as OnEvent
+                // and SessionSetupComplete arrive on it. ConcurrencyMode.Multiple lets them run in
+                // parallel.
                 _factory = new DuplexChannelFactory<WCF.ICCTSession>(this, endpoint);
                 Trace("CCT service channel factory created: State={0}", _factory.State);
 

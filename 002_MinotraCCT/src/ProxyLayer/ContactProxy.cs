@@ -909,7 +909,7 @@ namespace Minotra.CCT.ProxyLayer
         {
             TerminalProxy tp = Session.CheckTerminalArgument(terminal, "terminal");
             AddressProxy ap = Session.CheckAddressArgument(address, "address");
-            // The Through permission level is passed with the remote call. The same holds for
+            // The Monitor permission level is passed with the remote call. The same holds for
             // Observe and Whisper.
             return CallRemoteMethod("BargeIn", AccessPermissions.Monitor, tp, ap) as IConnection;
         }
