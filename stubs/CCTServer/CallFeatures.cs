@@ -143,7 +143,7 @@ namespace Minotra.CCT.Stubs
             foreach (Device far in Connections(other).Where(c => c.Address != termConn.Connection.Address))
                 MoveParty(far, contact, reason);
             Release(other, reason);
-            foreach (string property in new[] { "ConsultContact", "TransferConsultContact", "ConferenceConsultContact" })
+            foreach (string property in ConsultProperties)
             {
                 CCTResourceDescription named = termConn.Props[property] as CCTResourceDescription;
                 if (named != null && named.ID == other.ID)

@@ -15,6 +15,7 @@ namespace Minotra.CCT.Stubs
     {
         private static readonly Regex Dialable = new Regex(@"^\+?[0-9*#]+$");
         private static readonly string[] ContactCapabilities = { "Drop", "AddParty", "BargeIn", "Observe", "Whisper", "GetAttachedData", "SetAttachedData", "GetUUI", "SetUUI", "GetIntrinsics", "SetIntrinsics", "GetCallingTerminal", "GetOriginalDestination", "GetLastRedirectedAddress" };
+        private static readonly string[] ConsultProperties = { "ConsultContact", "TransferConsultContact", "ConferenceConsultContact" };
         private static readonly string[] ContactProperties = { "CalledAddress", "CallingAddress", "CallingTerminal", "Data", "UUI", "OriginalDestination", "LastRedirectedAddress", "MainContactID", "IsMonitored", "HasRoutePointConnection" };
         private int _contactNumbers = 1000;
         private int _legNumbers;
@@ -110,7 +111,7 @@ namespace Minotra.CCT.Stubs
             termConn.State = new CCTResourceState("Idle", "", "Default");
             termConn.Props["Muted"] = false;
             termConn.Props["ParticipationReason"] = reason;
-            foreach (string consult in new[] { "ConsultContact", "TransferConsultContact", "ConferenceConsultContact" })
+            foreach (string consult in ConsultProperties)
                 termConn.Props[consult] = null;
             if (terminal.IsAgent)
                 termConn.Props["ActivityCode"] = null;
