@@ -106,9 +106,12 @@ namespace Minotra.CCT.WCF
 
         public override int GetHashCode()
         {
-            // The hash is the list reference, so two equal objects can hash differently, and a
-            // null list throws.
-            return _capList.GetHashCode();
+            // Built from the names in any order, as Equals compares them; a null list hashes as empty.
+            int hash = 0;
+            if (_capList != null)
+                foreach (string str in _capList)
+                    hash ^= str.GetHashCode();
+            return hash;
         }
 
         public static bool operator ==(CCTResourceCapabilities crc1, CCTResourceCapabilities crc2)

@@ -58,8 +58,8 @@ namespace Minotra.CCT.WCF
             _specialization = specialization;
             _permissions = permissions;
 
-            // A null name is replaced here but not in the copy constructor or the Name setter.
-            // ToString calls _name.Length and throws on null.
+            // A null name is replaced here but not in the copy constructor or the Name setter;
+            // ToString treats a null name as an empty one.
             if( _name == null )
                 _name = "Unnamed";
         }
@@ -123,7 +123,7 @@ namespace Minotra.CCT.WCF
 
         public override string ToString()
         {
-            if( _name.Length > 0 )
+            if( _name != null && _name.Length > 0 )
                 return _specialization + _type + " " + _name;
             else
                 return _specialization + _type;

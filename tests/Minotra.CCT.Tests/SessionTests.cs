@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Minotra.CCT.WCF;
 using Xunit;
 
 namespace Minotra.CCT.Tests
@@ -167,6 +169,8 @@ namespace Minotra.CCT.Tests
                 Assert.IsAssignableFrom<IAgentTerminal>(session.GetTerminal("Line5001"));
                 Assert.Null(session.GetAddress("9999"));
                 Assert.Empty(session.CurrentContacts);
+                // A description that came without a name still describes itself.
+                Assert.Equal("AgentAddress", new CCTResourceDescription { Type = "Address", Specialization = "Agent" }.ToString());
                 toolkit.Disconnect();
             }
         }
@@ -269,6 +273,11 @@ namespace Minotra.CCT.Tests
                 Assert.Equal(ResourceState.InService, agent.State);
                 Assert.True(agent.GetCapabilities().CanLogin);
                 Assert.True(agent.GetCapabilities().CanRetrieve);
+                // Capability sets that are equal in any order hash alike, an empty one included.
+                Assert.Single(new HashSet<CCTResourceCapabilities> {
+                    new CCTResourceCapabilities { CapList = new List<string> { "Answer", "Hold" } },
+                    new CCTResourceCapabilities { CapList = new List<string> { "Hold", "Answer" } } });
+                Assert.Single(new HashSet<CCTResourceCapabilities> { new CCTResourceCapabilities(), new CCTResourceCapabilities { CapList = new List<string>() } });
                 toolkit.Disconnect();
             }
         }
