@@ -120,14 +120,15 @@ namespace Minotra.CCT
 		{
 			get
 			{
-				// Only credential and authorization problems block retry; they need an operator to
-				// change the account or configuration. Every other reason, including unknown or
-				// newly added ones, reports retry as possible.
+				// Credential and authorization problems and a server that must be upgraded block
+				// retry; they need an operator to change the account, configuration or server. Every
+				// other reason, including unknown or newly added ones, reports retry as possible.
 				switch (_reason)
 				{
 					case LinkStateReason.InvalidCredentials:
 					case LinkStateReason.UnauthorizedUser:
 					case LinkStateReason.UnauthorizedApplication:
+					case LinkStateReason.ClientServerIncompatibility:
 						return false;
 				}
 

@@ -229,7 +229,7 @@ namespace Minotra.CCT
                             _state = EventQueueState.Waiting;
                             // The timer runs ProcessQueue again once the gap's wait expires,
                             // unless a new event restarts processing first.
-                            _missingEventTimer = new Timer(ProcessQueue, null, delay, Timeout.Infinite);
+                            _missingEventTimer = new Timer(ProcessQueue, EventQueueState.Waiting, delay, Timeout.Infinite);
                         }
                     }
                 }
@@ -266,9 +266,16 @@ namespace Minotra.CCT
         {
             QueuedEvent queuedevt = null;
             Toolkit.Trace(_objName, "Starting to process queued client events...");
-            // Moves a timer-driven run from Waiting to Processing; in other states the state is
-            // left as it is.
-            CancelMissingEventTimer(EventQueueState.Processing);
+            lock (this) {
+                // A timer-driven run (state set) goes on only while its wait is still current: a new
+                // event may have cancelled the timer as it fired and started a run of its own.
+                if (state != null && _state != EventQueueState.Waiting) {
+                    return;
+                }
+                // Moves a timer-driven run from Waiting to Processing; in other states the state is
+                // left as it is.
+                CancelMissingEventTimer(EventQueueState.Processing);
+            }
             string eventNotes;
             int eventQL;
             // The loop ends when GetNextEvent sets Idle or Waiting, which is what allows

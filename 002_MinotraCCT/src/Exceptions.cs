@@ -762,17 +762,16 @@ namespace Minotra.CCT
         }
         
         /// <summary>
-        /// The key goes only into the message; ErrorInfo stays null, so Intrinsic returns null for
-        /// this constructor.
+        /// The key goes into the message and into ErrorInfo, which Intrinsic returns.
         /// </summary>
         public ReadonlyIntrinsicException(object cctObject, string cctOperation, string key)
             : base(cctObject, cctOperation, Error.ReadonlyIntrinsic, 
-                string.Format("Cannot delete or change the value of the readonly intrinsic \"{0}\".", key))
+                string.Format("Cannot delete or change the value of the readonly intrinsic \"{0}\".", key), key)
         {
         }
 
         /// <summary>
-        /// Backed by ErrorInfo, which no constructor here sets.
+        /// Backed by ErrorInfo, which the constructor taking the key sets.
         /// </summary>
         public string Intrinsic
         {

@@ -555,8 +555,7 @@ namespace Minotra.CCT
                 if (root != null && root.Name == "CallData")
                 {
                     // Parsing the format ignores case. A missing or unknown format attribute makes
-                    // Enum.Parse throw ArgumentException, which is not caught here and leaves the
-                    // constructor.
+                    // Enum.Parse throw ArgumentException, and the data is kept as a string below.
                     _format = (AttachedDataFormat)Enum.Parse(typeof(AttachedDataFormat), root.GetAttribute("format"), true);
 
                     switch (_format)
@@ -566,8 +565,8 @@ namespace Minotra.CCT
                             break;
 
                         case AttachedDataFormat.Bin:
-                            // Invalid base64 throws FormatException, which also is not caught
-                            // here.
+                            // Invalid base64 throws FormatException; the data is then kept as a
+                            // string below.
                             _bindata = Convert.FromBase64String(root.InnerText);
                             break;
 
@@ -594,6 +593,16 @@ namespace Minotra.CCT
                 _strdata = data;
             }
             catch (XmlException)
+            {
+                _format = AttachedDataFormat.Str;
+                _strdata = data;
+            }
+            catch (ArgumentException)
+            {
+                _format = AttachedDataFormat.Str;
+                _strdata = data;
+            }
+            catch (FormatException)
             {
                 _format = AttachedDataFormat.Str;
                 _strdata = data;
@@ -971,11 +980,11 @@ namespace Minotra.CCT
                         return false;
                     }
                     // Counts are checked first so a key lookup walk over one side is enough; a key
-                    // present here but missing in the other dictionary makes the lookup throw
-                    // KeyNotFoundException.
+                    // present here but missing in the other dictionary makes them unequal.
                     foreach (string key in _kvpdata.Keys)
                     {
-                        if (ad._kvpdata[key] != _kvpdata[key])
+                        string otherValue;
+                        if (!ad._kvpdata.TryGetValue(key, out otherValue) || otherValue != _kvpdata[key])
                         {
                             return false;
                         }
@@ -992,8 +1001,17 @@ namespace Minotra.CCT
         /// </summary>
         public override int GetHashCode()
         {
-            // The hash comes from the XML serialization, so equal instances hash alike only when
-            // their XML matches; for KVP data the XML follows dictionary order.
+            // Key-value data hashes its pairs in any order, as Equals compares them; the other
+            // formats hash their XML serialization.
+            if (_format == AttachedDataFormat.KVP && _kvpdata != null)
+            {
+                int hash = 0;
+                foreach (string key in _kvpdata.Keys)
+                {
+                    hash ^= (key + "=" + _kvpdata[key]).GetHashCode();
+                }
+                return hash;
+            }
             return XMLData.GetHashCode();
         }
 
@@ -1166,6 +1184,9 @@ namespace Minotra.CCT
         /// </summary>
         public override void TraceData(TraceEventCache eventCache, String source, TraceEventType eventType, int id, object data)
         {
+            if (Filter != null && !Filter.ShouldTrace(eventCache, source, eventType, id, null, null, data, null))
+                return;
+
             CreateWriter();
             
             // Entries are stamped with the event cache time in local time, not with the moment of

@@ -184,12 +184,11 @@ namespace Minotra.CCT
         }
 
         /// <summary>
-        /// This hash is per instance, so two equal instances may give different hashes and will not
-        /// match as dictionary or set keys.
+        /// Hashes the stored text, which Equals compares, so equal instances hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return _data.GetHashCode();
         }
 
         /// <summary>

@@ -196,6 +196,9 @@ namespace Minotra.CCT.Tests
                 AttachedDataContactProperty data = (AttachedDataContactProperty)events.ContactProperties.Next(e => e.ChangedProperty is AttachedDataContactProperty).ChangedProperty;
                 Assert.Equal("gold", data.NewAttachedData["tier"]);
                 Assert.Equal("42", contact.Data["account"]);
+                // Key-value data is equal, and hashes alike, whatever the order of its pairs; other keys make it unequal.
+                Assert.Single(new HashSet<AttachedData> { contact.Data, new AttachedData(new Dictionary<string, string> { { "tier", "gold" }, { "account", "42" } }) });
+                Assert.NotEqual(contact.Data, new AttachedData(new Dictionary<string, string> { { "account", "42" }, { "level", "gold" } }));
                 contact.Data = new AttachedData("plain text");
                 events.ContactProperties.Next(e => e.ChangedProperty is AttachedDataContactProperty);
                 Assert.Equal("plain text", contact.Data.StringData);
@@ -203,6 +206,7 @@ namespace Minotra.CCT.Tests
                 contact.UUI = new UserUserInfo("hello");
                 events.ContactProperties.Next(e => e.ChangedProperty is UserUserInfoContactProperty);
                 Assert.Equal("hello", contact.UUI.StringData);
+                Assert.Single(new HashSet<UserUserInfo> { contact.UUI, new UserUserInfo("hello") });
 
                 contact.Intrinsics.Add("Language", "fr");
                 IntrinsicsContactProperty intrinsics = (IntrinsicsContactProperty)events.ContactProperties.Next(e => e.ChangedProperty is IntrinsicsContactProperty).ChangedProperty;

@@ -733,6 +733,10 @@ namespace Minotra.CCT.ProxyLayer
                         // NullReferenceException. The heartbeat and ControlEvents treat that as a
                         // closed channel.
                         _remoteSession = null;
+                        // The failed attempt's factory, and the channel it made, are aborted before
+                        // a retry creates new ones.
+                        if (_factory != null)
+                            _factory.Abort();
                         _connFailureInfo = new ConnectionFailureInfo(reason, message, exception);
                         break;
 
@@ -1542,9 +1546,9 @@ namespace Minotra.CCT.ProxyLayer
             // Do some analysis and determine what to do with the channel.
             if (this.IsConnected && sessionNumber == this.SessionNumber)
             {
-                // This goes straight to Disconnected without closing the channel and factory. A
-                // timeout goes through InitiateDisconnection instead.
-                SetState(ChannelState.Disconnected, LinkStateReason.ChannelFaulted);
+                // Like a timeout, this goes through InitiateDisconnection, whose teardown closes or
+                // aborts the channel and factory.
+                SetState(ChannelState.InitiateDisconnection, LinkStateReason.ChannelFaulted);
             }
         }
 

@@ -113,6 +113,13 @@ namespace Minotra.CCT.ProxyLayer
 				m_sessionList.Add(session);
 			}
 
+			for (int i = 0; i < _codeCacheByType.Length; i++)
+			{
+				// Each per-type dictionary is created before any population call or server code
+				// change, because AddCodes, RemoveCodes and RequestCodes index these slots directly.
+				_codeCacheByType[i] = new Dictionary<String, ContactCenterCode>();
+			}
+
 			// Population starts on a pool thread so the constructor does not wait for the server;
 			// readers wait on _cachePopulatedEvent instead.
 			ThreadPool.QueueUserWorkItem(PopulateLocalCache);
@@ -138,8 +145,8 @@ namespace Minotra.CCT.ProxyLayer
 						if (m_sessionList.Count > 0)
 						{
 							// Uses the first registered session that is still present;
-							// PopulateCodeTypes reads this again after a failure to move on to
-							// another session.
+							// PopulateCodeTypes starts with it and moves on to the next one after a
+							// failure.
 							return m_sessionList[0];
 						}
 					}
@@ -445,7 +452,12 @@ namespace Minotra.CCT.ProxyLayer
 				}
 				catch (Exception e)
 				{
-					currentSession = Session;
+					// The session after the one that failed, or the first one if that has left.
+					lock (g_managers)
+					{
+						int next = m_sessionList.IndexOf(currentSession) + 1;
+						currentSession = next < m_sessionList.Count ? m_sessionList[next] : null;
+					}
 
 					if (currentSession == null)
 					{
@@ -472,16 +484,6 @@ namespace Minotra.CCT.ProxyLayer
 		private void PopulateLocalCache(Object state)
 		{
 			LogInfo("Populating local Contact Center Codes cache...");
-
-			lock(this)
-			{
-				for (int i = 0; i < _codeCacheByType.Length; i++)
-				{
-					// Each per-type dictionary is created before any population call, because
-					// AddCodes indexes these slots directly.
-					_codeCacheByType[i] = new Dictionary<String, ContactCenterCode>();
-				}
-			}
 
 			// We populate the codes by requesting each type individually.
 			Boolean successful = PopulateCodeTypes(CCTCodeType.SystemTypes);

@@ -78,7 +78,8 @@ namespace Minotra.CCT.ProxyLayer
       {
         // The list is cleared in finally, even when a disposal throws, so no disposed terminal
         // connection stays reachable.
-        _terminalConnections.Clear();
+        lock (_terminalConnections)
+          _terminalConnections.Clear();
       }
     }
 
@@ -193,16 +194,18 @@ namespace Minotra.CCT.ProxyLayer
 
     internal void AddTerminalConnection(TermConnProxy termconn)
 	  {
-		  // Both methods are no-ops after disposal or when the list is null. They do not take the
-		  // lock that DisposeTermConns uses.
+		  // Both methods are no-ops after disposal or when the list is null. They take the lock
+		  // that DisposeTermConns and the TerminalConnections getter use.
 		  if (!IsDisposed && _terminalConnections != null)
-		    _terminalConnections.Add(termconn);
+		    lock (_terminalConnections)
+		      _terminalConnections.Add(termconn);
 	  }
 
 	  internal void RemoveTerminalConnection(TermConnProxy termconn)
 	  {
 		  if (!IsDisposed && _terminalConnections != null)
-		    _terminalConnections.Remove(termconn);
+		    lock (_terminalConnections)
+		      _terminalConnections.Remove(termconn);
 	  }
 
 

@@ -49,7 +49,8 @@ namespace Minotra.CCT.ProxyLayer
                     conn.Dispose();
                 }
                 // This clears any entries added while the snapshot was being disposed.
-                _connections.Clear();
+                lock (_connections)
+                    _connections.Clear();
             }
             ClearPropertyCache();
         }
@@ -1081,9 +1082,14 @@ namespace Minotra.CCT.ProxyLayer
                     }
                     else
                         _contact.LogError("Unexpected server return value from Intrinsics: <null>");
-                    // This is written without the lock, so a concurrent Load could be overwritten
-                    // with the fetched values.
-                    _cachedIntrinsics.Value = cachedIntrs;
+                    lock (_cachedIntrinsics)
+                    {
+                        // Values that a Load brought in during the fetch are newer: they are kept.
+                        if (_cachedIntrinsics.IsEmpty)
+                            _cachedIntrinsics.Value = cachedIntrs;
+                        else
+                            cachedIntrs = _cachedIntrinsics.Value;
+                    }
                 }
                 return cachedIntrs;
             }

@@ -1719,9 +1719,8 @@ namespace Minotra.CCT.ProxyLayer
 				return new PermissionException((AccessPermissions)perFault.Detail.MissingPermission, localResource.CompleteType, localResource.Name, operation);
 			}
 
-			// Assumes the fault type is generic. Called on a plain FaultException,
-			// GetGenericTypeDefinition throws InvalidOperationException.
-			ServerCallTrace(localResource, "{0} - FAULT(<unrecognized> {1}): {2}", operation, fault.GetType().GetGenericTypeDefinition(), fault.Message);
+			// Any other fault, typed or plain, is reported with its own type.
+			ServerCallTrace(localResource, "{0} - FAULT(<unrecognized> {1}): {2}", operation, fault.GetType(), fault.Message);
 			return new OperationFailureException(localResource, operation, Error.Unknown, fault.Message);
 		}
 
@@ -3307,9 +3306,9 @@ namespace Minotra.CCT.ProxyLayer
 				this._acquireSyncEvent.WaitOne();
 				if (!this._resourcesAcquired)
 				{
-					if (_manualResourceSelectionList != null)
+					if (_manualResourceSelectionList != null && !SendManualAcquisitionRequests())
 					{
-						SendManualAcquisitionRequests();
+						throw new OperationFailureException(this, "AcquireResources", Error.ServerCommunicationFailure, "The selected resources could not be marked for acquisition.");
 					}
 					Toolkit.ServerCallTrace(this, "AcquireResources()");
 					this.UseRemoteSession.AcquireResources();
