@@ -139,11 +139,11 @@ namespace Minotra.CCT.WCF
                 // Example: Type "Address" gives "AddressStateChanged". For a signal, the signal
                 // name itself is the event type.
                 if( _propertyName == StatePropertyName )
-                    return this.Resource.Type + "StateChanged";
+                    return this.Resource.Type + CCTEventNames.StateChangedEventNameSuffix;
                 else if( _propertyName == SignalPropertyName )
                     return (_newValue as string);
                     
-                return this.Resource.Type + "PropertyChanged";
+                return this.Resource.Type + CCTEventNames.PropertyChangedEventNameSuffix;
             }
         }
         
