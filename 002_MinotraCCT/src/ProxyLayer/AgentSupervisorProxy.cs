@@ -18,7 +18,7 @@ namespace Minotra.CCT.ProxyLayer
         {
         }
 
-        #region IAgentSupervisor - Implementation
+        #region ISupervisor - Implementation
 
         /// <summary>
         /// Returns the enumerated value of the user type.

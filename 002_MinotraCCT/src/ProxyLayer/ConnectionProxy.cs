@@ -299,7 +299,7 @@ namespace Minotra.CCT.ProxyLayer
       }
     }
 
-    #region ICallAppearance Members
+    #region IConnection Members
 
     public IConnectionCapabilities Capabilities
     {
@@ -458,7 +458,7 @@ namespace Minotra.CCT.ProxyLayer
     }
 
 
-    #region ICallControllerConnection Members - none right now
+    #region IAgentConnection Members - none right now
 
     /// <summary>
     /// Per-platform instance method to generate specialized capabilities.

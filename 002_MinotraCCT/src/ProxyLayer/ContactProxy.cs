@@ -233,7 +233,7 @@ namespace Minotra.CCT.ProxyLayer
 
         #endregion
 
-        #region PBXObject overrides
+        #region IContact Members
 
         public bool HasRoutePointConnection
         {
@@ -266,9 +266,9 @@ namespace Minotra.CCT.ProxyLayer
             }
         }
 
-        #endregion PBXObject overrides
+        #endregion IContact Members
 
-        #region PBXResourceProxy overrides
+        #region ResourceProxy overrides
 
         /// <summary>
         /// The event is turned into a ContactPropertyEventArgs only when both a known property name
@@ -474,9 +474,9 @@ namespace Minotra.CCT.ProxyLayer
             }
         }
 
-        #endregion PBXResourceProxy overrides
+        #endregion ResourceProxy overrides
         #endregion Instance members
-        #region IPBXContact Members
+        #region IContact Members
 
         public override AccessPermissions Permissions
         {
@@ -506,7 +506,7 @@ namespace Minotra.CCT.ProxyLayer
             return ConvertCapabilities(GetCachedCapabilities(_cachedCapabilities)) as IContactCapabilities;
         }
 
-        #endregion IPBXContact Members
+        #endregion IContact Members
 
         #region IContact Members
 
@@ -989,8 +989,8 @@ namespace Minotra.CCT.ProxyLayer
             }
         }
 
-        #endregion IPBXContact Members
-        #region IntrinsincsProxy class
+        #endregion IContact Members
+        #region IntrinsicsProxy class
 
         /// <summary>
         /// This caches the contact's key/value intrinsics by key. Writes always send the full list
@@ -1340,7 +1340,7 @@ namespace Minotra.CCT.ProxyLayer
 
             #endregion
         }
-        #endregion IntrinsicProxy class
+        #endregion IntrinsicsProxy class
 
         #region Instance fields
 

@@ -132,7 +132,7 @@ namespace Minotra.CCT.ProxyLayer
       }
     } // HandlePropertyEvent()
 
-    #region IUserStationDevice Members
+    #region IUser Members
 
     public ResourceState State
     {
