@@ -723,7 +723,7 @@ namespace Minotra.CCT.ProxyLayer
 				{
 					// Known connections are searched first; only a miss asks the server.
 					if (conn.ContactID.Equals(ContactID))
-						return conn as IConnection;
+						return conn;
 				}
 			}
 			return CallRemoteMethod("GetConnection", ContactID) as IConnection;

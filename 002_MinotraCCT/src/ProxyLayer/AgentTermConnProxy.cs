@@ -225,7 +225,7 @@ namespace Minotra.CCT.ProxyLayer
                 ITerminalConnectionCapabilities newCaps = null;
                 // Capabilities are attached only when the event carries them. Otherwise newCaps
                 // stays null.
-                if (propEvent.NewCapabilities != (CCTResourceCapabilities) null)
+                if (propEvent.NewCapabilities != null)
                 {
                     newCaps = this.ConvertCapabilities(propEvent.NewCapabilities)
                         as ITerminalConnectionCapabilities;

@@ -493,21 +493,21 @@ namespace Minotra.CCT.ProxyLayer
 			if (successful)
 			{
                 List<int> types = new List<int>();
-                types.Add((int)CCTCodeType.NotReadyReasonCustom);
+                types.Add(CCTCodeType.NotReadyReasonCustom);
 				successful = PopulateCodeTypes(types);
 			}
 
 			if (successful)
 			{
                 List<int> types = new List<int>();
-                types.Add((int)CCTCodeType.AfterCallWorkCustom);
+                types.Add(CCTCodeType.AfterCallWorkCustom);
 				successful = PopulateCodeTypes(types);
 			}
 
 			if (successful)
 			{
                 List<int> types = new List<int>();
-                types.Add((int)CCTCodeType.ALLCustom);
+                types.Add(CCTCodeType.ALLCustom);
                 successful = PopulateCodeTypes(types);
 			}
 

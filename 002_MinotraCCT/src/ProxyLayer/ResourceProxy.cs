@@ -684,9 +684,8 @@ namespace Minotra.CCT.ProxyLayer
     
                 if (cacheIsEmpty)
                 {
-                    // The cast is redundant; GetRemoteBooleanProperty already returns bool and
-                    // throws on null or non-boolean values.
-                    result = (bool)GetRemoteBooleanProperty(propertyName, cache.ReadPermission);
+                    // GetRemoteBooleanProperty throws on null or non-boolean values.
+                    result = GetRemoteBooleanProperty(propertyName, cache.ReadPermission);
                     cache.Value = result;
                 }
                 else
@@ -698,7 +697,7 @@ namespace Minotra.CCT.ProxyLayer
             }
             else
             {
-                result = (bool)GetRemoteBooleanProperty(propertyName, cache.ReadPermission);
+                result = GetRemoteBooleanProperty(propertyName, cache.ReadPermission);
             }
             
             return result;
@@ -779,7 +778,7 @@ namespace Minotra.CCT.ProxyLayer
     
                 if (cacheIsEmpty)
                 {
-                    result = (String)GetRemoteStringProperty(propertyName, cache.ReadPermission);
+                    result = GetRemoteStringProperty(propertyName, cache.ReadPermission);
                     cache.Value = result;
                 }
                 else
@@ -789,7 +788,7 @@ namespace Minotra.CCT.ProxyLayer
             }
             else
             {
-                result = (String)GetRemoteStringProperty(propertyName, cache.ReadPermission);
+                result = GetRemoteStringProperty(propertyName, cache.ReadPermission);
             }
             
             return result;
@@ -828,7 +827,7 @@ namespace Minotra.CCT.ProxyLayer
                 // is fetched again on every read.
                 if (result == null)
                 {
-                    result = cachedValue = (String)GetRemoteStringProperty(propertyName, permRequired);
+                    result = cachedValue = GetRemoteStringProperty(propertyName, permRequired);
                 }
                 else
                 {
@@ -836,7 +835,7 @@ namespace Minotra.CCT.ProxyLayer
                 }
                 return result;
             }
-            return (String)GetRemoteStringProperty(propertyName, permRequired);
+            return GetRemoteStringProperty(propertyName, permRequired);
         }
 
         protected String GetCachedStringProperty(String propertyName, ref String cachedValue)

@@ -54,7 +54,7 @@ namespace Minotra.CCT.ProxyLayer {
 
 		#region IRoutePointConnection Members
 		public Treatment CurrentTreatment {
-			get { return (Treatment) GetRemoteEnumProperty<Treatment>("CurrentTreatment", AccessPermissions.Identify); }
+			get { return GetRemoteEnumProperty<Treatment>("CurrentTreatment", AccessPermissions.Identify); }
 		}
 
 		public ITreatmentConnection GiveMusic(string address, string genre) {
