@@ -1562,10 +1562,10 @@ namespace Minotra.CCT
                 case FileMode.Truncate:
                     for (int j = 1; j < MaxFileCount; j += 1)
                     {
-                        string conj = MakeLogFilename(j);
-                        if (System.IO.File.Exists(conj))
+                        string oldFile = MakeLogFilename(j);
+                        if (System.IO.File.Exists(oldFile))
                         {
-                            System.IO.File.Delete(conj);
+                            System.IO.File.Delete(oldFile);
                         }
                     }
                     break;

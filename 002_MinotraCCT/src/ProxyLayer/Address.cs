@@ -51,14 +51,14 @@ namespace Minotra.CCT.ProxyLayer
 			// server.
 			_cachedReasonMessage = null;
 
-			FullState<ResourceState> newState2 = Converter.ToFullResourceState(newState);
-			if (newState2.CurrState == ResourceState.Unknown)
+			FullState<ResourceState> newFullState = Converter.ToFullResourceState(newState);
+			if (newFullState.CurrState == ResourceState.Unknown)
 				LogWarning("Unrecognized address state received in state change message: {0}", newState.CurrentState);
-			else if (newState2.CurrState != newState2.PrevState)
+			else if (newFullState.CurrState != newFullState.PrevState)
 			{
 				// Only a real transition is cached; an unknown state leaves the previous cached
 				// state in place.
-				_cachedState.Value = newState2; // overwrites any existing state
+				_cachedState.Value = newFullState; // overwrites any existing state
 			}
 			else if (newPerms != oldPerms)
 			{
@@ -75,7 +75,7 @@ namespace Minotra.CCT.ProxyLayer
 
 			// Capabilities are reported only while in service; any other state disposes every
 			// connection and its terminal connections.
-			if (newState2.CurrState == ResourceState.InService)
+			if (newFullState.CurrState == ResourceState.InService)
 			{
 				if (newCaps != null)
 				{
@@ -112,7 +112,7 @@ namespace Minotra.CCT.ProxyLayer
 				if (permissionsChanged && (newPerms == CCTResourcePermissions.Monitor) && (oldPerms < CCTResourcePermissions.Monitor))
 					return new AddressPropertyEventArgs(this, AddressProperty.Capabilities, caps);
 
-				return new AddressStateEventArgs(this, newState2.CurrState, newState2.PrevState, newState2.StateReason, caps, (AccessPermissions)newPerms);
+				return new AddressStateEventArgs(this, newFullState.CurrState, newFullState.PrevState, newFullState.StateReason, caps, (AccessPermissions)newPerms);
 			}
 			else
 				return null;

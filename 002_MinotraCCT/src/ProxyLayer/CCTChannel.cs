@@ -210,9 +210,9 @@ namespace Minotra.CCT.ProxyLayer
                 // Duration() makes the check work even if the client clock was set backwards.
                 // Outside heartbeats the server is asked at most once per 60 seconds, and other
                 // reads reuse the cached delta.
-                TimeSpan diff1 = nowUtc.Subtract(_lastServerTimeQueried);
-                diff1 = diff1.Duration();
-                bGetTime = (diff1.TotalSeconds >= 60);
+                TimeSpan sinceLastQuery = nowUtc.Subtract(_lastServerTimeQueried);
+                sinceLastQuery = sinceLastQuery.Duration();
+                bGetTime = (sinceLastQuery.TotalSeconds >= 60);
             }
 
             if (bGetTime)
@@ -524,7 +524,7 @@ namespace Minotra.CCT.ProxyLayer
         {
             // _lastActivity is stamped before the call. This stops the next progress tick from
             // queuing another heartbeat while this one is still in flight.
-            DateTime time1 = _lastActivity = DateTime.UtcNow;
+            DateTime startTime = _lastActivity = DateTime.UtcNow;
             bool success = false;
             Exception thrownException = null;
             // The session number is captured before the call. A failure can then be matched
@@ -579,8 +579,8 @@ namespace Minotra.CCT.ProxyLayer
 
             // Check on the health of the heartbeat: duration and status.
             //
-            DateTime time4 = DateTime.UtcNow;
-            double elapsed = time4.Subtract(time1).TotalMilliseconds;
+            DateTime endTime = DateTime.UtcNow;
+            double elapsed = endTime.Subtract(startTime).TotalMilliseconds;
 
             if (!success)
             {

@@ -654,9 +654,9 @@ namespace Minotra.CCT.ProxyLayer
 						{
 							// Two standby connections mean two configured addresses point at the
 							// same standby server pair. This is treated as a configuration error.
-							string msg2 = "Connections have been made to two standby servers.";
-							msg2 += Environment.NewLine + Environment.NewLine + "Possible cause: Invalid server address supplied in the \"Server\", \"CampusAlternateServer\" or \"GeographicAlternateServer\" property.";
-							throw new OperationFailureException(this, "Connect", Error.ServerCommunicationFailure, msg2);
+							string msg = "Connections have been made to two standby servers.";
+							msg += Environment.NewLine + Environment.NewLine + "Possible cause: Invalid server address supplied in the \"Server\", \"CampusAlternateServer\" or \"GeographicAlternateServer\" property.";
+							throw new OperationFailureException(this, "Connect", Error.ServerCommunicationFailure, msg);
 						}
 						break;
 				}
