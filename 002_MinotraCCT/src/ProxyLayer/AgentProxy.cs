@@ -220,9 +220,7 @@ namespace Minotra.CCT.ProxyLayer
         /// </summary>
         public IAgentCapabilities GetCapabilities()
         {
-            IAgentCapabilities _caps = null;
-            _caps = this.ConvertCapabilities(this.GetResourceCapabilities()) as IAgentCapabilities;
-            return _caps;
+            return this.ConvertCapabilities(this.GetResourceCapabilities()) as IAgentCapabilities;
         }
 
         /// <summary>

@@ -133,10 +133,7 @@ namespace Minotra.CCT.ProxyLayer
     /// </summary>
     protected virtual Property ConvertProperty(CCTEvent propEvent)
     {
-      ConnectionProperty conn = null;
-      string prop = propEvent.PropertyName;
-
-      return conn;
+      return null;
     } // ConvertProperty()
 
     /// <summary>

@@ -300,7 +300,6 @@ namespace Minotra.CCT.ProxyLayer
 		/// </summary>
 		private void OnInitialLinkStateChange(object sender, LinkStateEventArgs args)
 		{
-			CCTChannel channel = (CCTChannel)sender;
 			Trace("OnInitialLinkStateChange: {0}", args);
 
 			// Connecting is the starting state of every channel and says nothing about the
