@@ -33,7 +33,7 @@ namespace Minotra.CCT.ProxyLayer
 		//These lists are arrays that are indexed by the CCTCodeType class constant, so the size must be one greater than the current
 		//highest constant value. In addition, each of these dictionaries must be in a lock until the we are sure that the 
 		//local cache has been populated, to ensure consistency.
-		Dictionary<String, ContactCenterCode>[] _codeCacheByType = new Dictionary<String, ContactCenterCode>[7];
+		Dictionary<String, ContactCenterCode>[] _codeCacheByType = new Dictionary<String, ContactCenterCode>[CCTCodeType.NumCodeTypes];
 
 		/// <summary>
 		/// Keyed by number across every type, so a number reused by two types keeps only the code

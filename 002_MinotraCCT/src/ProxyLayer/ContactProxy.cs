@@ -535,9 +535,9 @@ namespace Minotra.CCT.ProxyLayer
                 {
                     string data = value.XMLData;
                     // Restrict the size to not interfere with the PDA display.
-                    if (data.Length > 8192)
+                    if (data.Length > AttachedData.MaximumSize)
                     {
-                        string msg = string.Format("The size of the supplied AttachedData object, including XML formatting, exceeds the maximum allowable size of {0} characters.  The supplied AttachedData object is {1} characters long.", 8192, data.Length);
+                        string msg = string.Format("The size of the supplied AttachedData object, including XML formatting, exceeds the maximum allowable size of {0} characters.  The supplied AttachedData object is {1} characters long.", AttachedData.MaximumSize, data.Length);
                         throw new ArgumentOutOfRangeException("value", msg);
                     }
                 }
